@@ -1,0 +1,11 @@
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        // SystemAware scaling keeps the fixed pixel sizes used by the dialogs consistent on a
+        // single monitor's DPI.
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
