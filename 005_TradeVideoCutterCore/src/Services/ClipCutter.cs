@@ -7,7 +7,7 @@ namespace TradeVideoCutter.Core.Services;
 public sealed class ClipCutter
 {
     /// <summary>Exact raw overlap footage for one trade: [entry - pre, exit + post], no alignment/padding.</summary>
-    public static (TimeSpan start, TimeSpan end) ToVideoRelativeRaw(CutSegment seg, TimeSpan recordingStart)
+    public static (TimeSpan RelStart, TimeSpan RelEnd) ToVideoRelativeRaw(CutSegment seg, TimeSpan recordingStart)
     {
         // T = trade entry time, P = seg.PreSeconds, O = seg.PostSeconds.
         TimeSpan T = seg.EntryTime;

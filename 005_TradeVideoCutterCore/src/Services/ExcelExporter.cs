@@ -164,6 +164,57 @@ public sealed partial class ExcelExporter
         ws.SheetView.FreezeRows(2);
     }
 
+    /// <summary>
+    /// Rows grouped per trade in trade-number order; within a trade by time, opening fills before
+    /// closing fills. Open lots are walked FIFO, and a closing fill that consumes several lots is
+    /// split into one row per lot with that lot's time in trade and P&amp;L.
+    /// </summary>
+    private static IReadOnlyList<TradeRow> ExpandTradeRowsForSheet(IReadOnlyList<TradeRow> rows)
+    {
+        var result = new List<TradeRow>(rows.Count);
+        foreach (var trade in rows.GroupBy(BuildTradeKey).OrderBy(g => g.First().TradeNumber))
+        {
+            var lots = new Queue<OpenLot>();
+            foreach (var r in trade.OrderBy(x => x.Time).ThenBy(x => SideSortRank(x.Side)))
+            {
+                // Openers and closers are told apart by the filled fields, not by the side: a buy
+                // may cover a short.
+                if (!r.TimeInTrade.HasValue && !r.PnlPerShare.HasValue)
+                {
+                    lots.Enqueue(new OpenLot(r.Time, r.Price, r.Quantity));
+                    result.Add(r);
+                    continue;
+                }
+
+                bool closesLong = r.Side.Trim().ToUpperInvariant() is "S" or "SELL";
+                var parts = new List<TradeRow>();
+                int remaining = r.Quantity;
+                while (remaining > 0 && lots.Count > 0)
+                {
+                    var lot = lots.Peek();
+                    int take = Math.Min(remaining, lot.RemainingQty);
+                    decimal perShare = closesLong ? r.Price - lot.Price : lot.Price - r.Price;
+                    parts.Add(r with
+                    {
+                        TimeInTrade = ComputeDuration(lot.EntryTime, r.Time),
+                        PnlPerShare = perShare,
+                        TotalPnl = perShare * take,
+                        Quantity = take,
+                    });
+                    lot.RemainingQty -= take;
+                    remaining -= take;
+                    if (lot.RemainingQty <= 0) lots.Dequeue();
+                }
+
+                // A close against a single lot (or none) keeps the calculator's own row.
+                if (parts.Count > 1) result.AddRange(parts);
+                else result.Add(r);
+            }
+        }
+
+        return result;
+    }
+
     private static string BuildTradeKey(TradeRow row)
         => $"{row.TradeNumber}|{row.Symbol.Trim().ToUpperInvariant()}";
 

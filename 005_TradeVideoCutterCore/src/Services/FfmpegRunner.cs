@@ -4,7 +4,7 @@ namespace TradeVideoCutter.Core.Services;
 
 public sealed class FfmpegRunner
 {
-    public async Task<int> RunAsync(string ffmpegPath, string arguments, Action<string> log, CancellationToken ct)
+    public async Task<int> RunAsync(string ffmpegPath, string arguments, Action<string> log, CancellationToken ct = default)
     {
         // Both streams are redirected so the tool's progress output can be passed to the log.
         var startInfo = new ProcessStartInfo

@@ -104,6 +104,7 @@ namespace TradeVideoCutter.Core.Services
         private static readonly Regex SymbolRegex = new(@"\b[$A-Z][A-Z0-9]{0,9}(?:[\.-][A-Z0-9]{1,6})?\b", RegexOptions.Compiled);
         private static readonly Regex CompactUtcOffsetRegex = new(@"(?<hours>[+-]\d{2})(?<minutes>\d{2})$", RegexOptions.Compiled);
         private static readonly Regex ExplicitUtcOffsetRegex = new(@"(?:Z|[+-]\d{2}:?\d{2})$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex DatePrefixRegex = new(@"^(?<date>\d{4}[-/]\d{1,2}[-/]\d{1,2}|\d{1,2}[-/]\d{1,2}[-/]\d{2,4}|\d{8})(?:(?:T|\s+)(?<time>.+))?$", RegexOptions.Compiled);
         private static readonly TimeSpan DefaultTimeWhenMissing = new(12, 0, 0);
 
         /// <summary>
@@ -845,6 +846,62 @@ namespace TradeVideoCutter.Core.Services
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Reads a date and/or a time of day from one cell; only the part found is set, so a time
+        /// alone gets no date. A date needs separators with a year, or eight digits, so symbols,
+        /// quantities and prices are rejected. A UTC offset is honoured only after a time part and
+        /// is converted to local time.
+        /// </summary>
+        private static bool TryParseDateAndTime([NotNullWhen(true)] string? token, out DateTime? date, out TimeSpan? time)
+        {
+            date = null;
+            time = null;
+            if (string.IsNullOrWhiteSpace(token))
+            {
+                return false;
+            }
+
+            string text = token.Trim();
+            Match match = DatePrefixRegex.Match(text);
+            if (!match.Success)
+            {
+                // A time of day alone must at least look like h:mm.
+                if (text.Contains(':') && TimeParsing.TryParseTimeToken(text, out TimeSpan timeOnly))
+                {
+                    time = timeOnly;
+                    return true;
+                }
+
+                return false;
+            }
+
+            string? timePart = match.Groups["time"].Success ? match.Groups["time"].Value : null;
+            if (timePart != null && ExplicitUtcOffsetRegex.IsMatch(timePart))
+            {
+                string withOffset = CompactUtcOffsetRegex.Replace(text, "${hours}:${minutes}");
+                if (DateTimeOffset.TryParse(withOffset, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out DateTimeOffset offsetValue))
+                {
+                    DateTime local = offsetValue.LocalDateTime;
+                    date = local.Date;
+                    time = local.TimeOfDay;
+                    return true;
+                }
+            }
+
+            if (!TimeParsing.TryParseDateToken(match.Groups["date"].Value, out DateTime parsedDate))
+            {
+                return false;
+            }
+
+            date = parsedDate.Date;
+            if (timePart != null && TimeParsing.TryParseTimeToken(timePart, out TimeSpan parsedTime))
+            {
+                time = parsedTime;
+            }
+
+            return true;
         }
 
         private static bool ResolveTimeOfDay(string? token, DateTime? knownDate, ref bool warnedDefaultTime, out TimeSpan timeOfDay)

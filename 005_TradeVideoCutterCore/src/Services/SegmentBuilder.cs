@@ -30,14 +30,14 @@ public sealed class SegmentBuilder
                     var end = start.Add(TimeSpan.FromSeconds(defaultHoldSecondsIfNoExit));
 
                     return new CutSegment(
-                        Id: ++fallbackId,
+                        TradeNumber: ++fallbackId,
                         Symbol: e.Symbol,
-                        Start: start,
-                        End: end,
+                        EntryTime: start,
+                        ExitTime: end,
                         PreSeconds: defaultPreSeconds,
                         PostSeconds: defaultPostSeconds,
                         TotalPnl: e.TotalPnl,
-                        Kind: "Needs Review",
+                        ResultTag: "Needs Review",
                         Notes: "No Side/Exit info detected; default duration used.");
                 })
                 .ToList();
@@ -95,14 +95,14 @@ public sealed class SegmentBuilder
                         : pnl >= 0 ? "Winner" : "Failed Attempt";
 
                     segments.Add(new CutSegment(
-                        Id: id,
+                        TradeNumber: id,
                         Symbol: symbol,
-                        Start: entry.TimeOfDay,
-                        End: tradeEvent.TimeOfDay,
+                        EntryTime: entry.TimeOfDay,
+                        ExitTime: tradeEvent.TimeOfDay,
                         PreSeconds: defaultPreSeconds,
                         PostSeconds: defaultPostSeconds,
                         TotalPnl: pnl,
-                        Kind: kind,
+                        ResultTag: kind,
                         Notes: ""));
                 }
                 else
@@ -111,14 +111,14 @@ public sealed class SegmentBuilder
                     id++;
                     // Unmatched exits get a fixed ten-second clip starting at the exit time.
                     segments.Add(new CutSegment(
-                        Id: id,
+                        TradeNumber: id,
                         Symbol: symbol,
-                        Start: tradeEvent.TimeOfDay,
-                        End: tradeEvent.TimeOfDay.Add(TimeSpan.FromSeconds(10)),
+                        EntryTime: tradeEvent.TimeOfDay,
+                        ExitTime: tradeEvent.TimeOfDay.Add(TimeSpan.FromSeconds(10)),
                         PreSeconds: defaultPreSeconds,
                         PostSeconds: defaultPostSeconds,
                         TotalPnl: tradeEvent.TotalPnl,
-                        Kind: "Needs Review",
+                        ResultTag: "Needs Review",
                         Notes: "Exit found without matching entry."));
                 }
             }
@@ -143,28 +143,28 @@ public sealed class SegmentBuilder
                         : pnl >= 0 ? "Winner" : "Failed Attempt";
 
                     segments.Add(new CutSegment(
-                        Id: id,
+                        TradeNumber: id,
                         Symbol: symbol,
-                        Start: entry.TimeOfDay,
-                        End: tradeEvent.TimeOfDay,
+                        EntryTime: entry.TimeOfDay,
+                        ExitTime: tradeEvent.TimeOfDay,
                         PreSeconds: defaultPreSeconds,
                         PostSeconds: defaultPostSeconds,
                         TotalPnl: pnl,
-                        Kind: kind,
+                        ResultTag: kind,
                         Notes: ""));
                 }
                 else
                 {
                     id++;
                     segments.Add(new CutSegment(
-                        Id: id,
+                        TradeNumber: id,
                         Symbol: symbol,
-                        Start: tradeEvent.TimeOfDay,
-                        End: tradeEvent.TimeOfDay.Add(TimeSpan.FromSeconds(10)),
+                        EntryTime: tradeEvent.TimeOfDay,
+                        ExitTime: tradeEvent.TimeOfDay.Add(TimeSpan.FromSeconds(10)),
                         PreSeconds: defaultPreSeconds,
                         PostSeconds: defaultPostSeconds,
                         TotalPnl: tradeEvent.TotalPnl,
-                        Kind: "Needs Review",
+                        ResultTag: "Needs Review",
                         Notes: "Cover found without matching short entry."));
                 }
             }
@@ -173,14 +173,14 @@ public sealed class SegmentBuilder
                 // Unknown side, but time exists. Create a short review segment.
                 id++;
                 segments.Add(new CutSegment(
-                    Id: id,
+                    TradeNumber: id,
                     Symbol: symbol,
-                    Start: tradeEvent.TimeOfDay,
-                    End: tradeEvent.TimeOfDay.Add(TimeSpan.FromSeconds(defaultHoldSecondsIfNoExit)),
+                    EntryTime: tradeEvent.TimeOfDay,
+                    ExitTime: tradeEvent.TimeOfDay.Add(TimeSpan.FromSeconds(defaultHoldSecondsIfNoExit)),
                     PreSeconds: defaultPreSeconds,
                     PostSeconds: defaultPostSeconds,
                     TotalPnl: tradeEvent.TotalPnl,
-                    Kind: "Needs Review",
+                    ResultTag: "Needs Review",
                     Notes: $"Unrecognized side '{tradeEvent.Side}'."));
             }
         }

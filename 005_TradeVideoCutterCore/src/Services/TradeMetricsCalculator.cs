@@ -472,13 +472,13 @@ public sealed class TradeMetricsCalculator
         var daily = new DailyTotals(
             TotalTimeInTrade: SumTime(completedTradeDurations),
             AvgTimeInTrade: AverageTime(completedTradeDurations),
-            AvgWinTime: AverageTime(winDurations),
-            AvgLossTime: AverageTime(lossDurations),
-            OpenTradesNotional: openNotional,
-            TotalPnlPerShare: completedTradePnlPerShare.Sum(),
-            TotalPnl: completedTradePnl.Sum(),
-            TradesCount: tradePairs.Count,
-            UniqueSymbols: completedSymbols.Count);
+            AvgWinTimeInTrade: AverageTime(winDurations),
+            AvgLossTimeInTrade: AverageTime(lossDurations),
+            TotalBuyingPower: openNotional,
+            TotalPnlPerShareSum: completedTradePnlPerShare.Sum(),
+            TotalPnlDay: completedTradePnl.Sum(),
+            TotalTradesTaken: tradePairs.Count,
+            TotalDifferentSymbols: completedSymbols.Count);
 
         // Rows are grouped by trade number for display. OrderBy is stable, so rows with the same
         // number and time keep their processing order.
@@ -490,8 +490,8 @@ public sealed class TradeMetricsCalculator
             TradeRows: tradeRows,
             TradePairs: tradePairs,
             SummaryRows: summaryRows,
-            Daily: daily,
-            Messages: messages);
+            DailyTotals: daily,
+            Warnings: messages);
 
         static TimeSpan SumTime(IEnumerable<TimeSpan> times)
         {

@@ -66,10 +66,10 @@ public static partial class VideoMetadataUtil
 
     /// <summary>
     /// Needs exactly six digits standing alone, so "161800" matches but a longer run such as a date
-    /// stamp does not.
+    /// stamp, or the fraction digits after a seconds point ("14:31:05.000000Z"), does not.
     /// </summary>
     private static readonly Regex CompactTimeRegex = new(
-        @"(?<!\d)(?<h>[0-2]\d)(?<m>[0-5]\d)(?<s>[0-5]\d)(?!\d)",
+        @"(?<![\d.])(?<h>[0-2]\d)(?<m>[0-5]\d)(?<s>[0-5]\d)(?!\d)",
         RegexOptions.Compiled);
 
     /// <summary>
@@ -421,6 +421,17 @@ public static partial class VideoMetadataUtil
         {
             return false;
         }
+    }
+
+    /// <summary>
+    /// Scoped ffprobe keys keep only their last segment, lower-cased, letters and digits only:
+    /// "format.creation_time" becomes "creationtime".
+    /// </summary>
+    private static string NormalizeTagKey(string key)
+    {
+        string lastSegment = (key ?? string.Empty).Trim();
+        lastSegment = lastSegment.Substring(lastSegment.LastIndexOf('.') + 1);
+        return new string(lastSegment.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
     }
 
     /// <summary>

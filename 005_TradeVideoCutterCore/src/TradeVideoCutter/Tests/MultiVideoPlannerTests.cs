@@ -7,33 +7,18 @@ namespace TradeVideoCutter.Tests;
 
 public sealed class MultiVideoPlannerTests
 {
-    // Round-number formats (PositiveOffsetHours=0, NegativeOffsetHours=0) so the
-    // TradeTimeOffset parameter alone drives the offset, and UK-regime dates so
-    // BST applies (offset ≠ 0 actually matters in practice).
+    // Segments carry times of day only and no pre/post padding, so a trade's relative range in a
+    // source is exactly its entry and exit less the source's recording start.
 
     private static readonly TimeSpan RecordingStart = new(8, 0, 0);
     private static readonly TimeSpan Duration = new(2, 0, 0);
 
     /// <summary>
-    /// Builds a 5-minute trade ending at exit. The kept number drives TradeNumber, the symbol and
-    /// the three output paths, so every trade in a test needs a distinct kept value.
+    /// Builds a 5-minute trade ending at exit. The kept number drives TradeNumber and the symbol,
+    /// and the label goes into the notes, so every trade in a test needs a distinct kept value.
     /// </summary>
-    private static CutSegment Trade(int kept, DateTime exit, string label, int positive = 0, int negative = 0)
-        => new()
-        {
-            TradeNumber = kept,
-            KeptTradeNumber = kept,
-            Symbol = $"S{kept}",
-            Direction = "Long",
-            Duration = TimeSpan.FromMinutes(5),
-            EntryTime = exit.AddMinutes(-5),
-            ExitTime = exit,
-            PositiveOffsetHours = positive,
-            NegativeOffsetHours = negative,
-            CleanPath = $"{label}_C_{kept}.mp4",
-            AnnotatedPath = $"{label}_D_{kept}.mp4",
-            ThumbnailPath = $"{label}_A_{kept}.jpg",
-        };
+    private static CutSegment Trade(int kept, DateTime exit, string label)
+        => new(kept, $"S{kept}", exit.TimeOfDay - TimeSpan.FromMinutes(5), exit.TimeOfDay, 0, 0, null, "", label);
 
     /// <summary>
     /// Every source built here starts at 08:00. Tests that need another start construct
@@ -80,8 +65,8 @@ public sealed class MultiVideoPlannerTests
     [Fact]
     public void Partition_Second_Source_Picks_Missed_Trades()
     {
-        // Trades 3 and 4 end after 12:00, past A's 10:00 end. Only B can hold them, provided B's
-        // range reaches them.
+        // Trades 3 and 4 end after 12:00, past A's 10:00 end. Only B, recording from 12:00, can
+        // hold them.
         var segs = new[]
         {
             Trade(1, new DateTime(2026, 6, 15, 8, 5, 0), "A"),
@@ -92,7 +77,7 @@ public sealed class MultiVideoPlannerTests
         var sources = new[]
         {
             Source("A.mp4", Duration),
-            Source("B.mp4", Duration),
+            new VideoCutSource("B.mp4", new TimeSpan(12, 0, 0), Duration),
         };
         // Assigned follows trade-number order, so positions 0–3 match trades 1–4.
         var result = MultiVideoPlanner.Plan(segs, sources);
@@ -131,11 +116,11 @@ public sealed class MultiVideoPlannerTests
     [Fact]
     public void Window_Exclusive_Of_Boundary()
     {
-        // Entry exactly at the window end is rejected: window spans [StartTime, EndTime).
-        // Round-number formats (offset 0 / 0) keep the wall-clock = source-time math obvious.
+        // An exit past the window end by more than the 750 ms tolerance is rejected.
+        // No padding keeps the wall-clock = source-time math obvious.
         var segs = new[]
         {
-            Trade(1, new DateTime(2026, 6, 15, 10, 0, 0), "x"),
+            Trade(1, new DateTime(2026, 6, 15, 10, 0, 1), "x"),
             Trade(2, new DateTime(2026, 6, 15, 9, 59, 59), "x"),
         };
         // Trade 2 ends one second earlier than trade 1. The asserts pin which one the window
@@ -160,8 +145,8 @@ public sealed class MultiVideoPlannerTests
         // a legit Exit. MakeTrade helper sets Duration=5min so rewrite Entry/Exit.
         var partial = segs[0] with
         {
-            ExitTime = new DateTime(2026, 6, 15, 8, 5, 0),
-            EntryTime = new DateTime(2026, 6, 15, 7, 55, 0), // pre-StartTime 08:00
+            ExitTime = new TimeSpan(8, 5, 0),
+            EntryTime = new TimeSpan(7, 55, 0), // pre-StartTime 08:00
         };
         // A relative start before zero fails containment even though the exit is inside the range.
         var result = MultiVideoPlanner.Plan(new[] { partial }, new[] { Source("A.mp4", Duration) });
@@ -174,7 +159,7 @@ public sealed class MultiVideoPlannerTests
     {
         // Each source has its own RecordingStart so both contain the same
         // exit-time window. Source A starts at 08:00, B starts at 08:30; both
-        // can carry a 08:40–08:55 trade. A wins by earliest start.
+        // can carry a 08:40–08:45 trade. B wins by the smallest relative start.
         var early = new VideoCutSource("A.mp4",
             RecordingStart: new TimeSpan(8, 0, 0),
             Duration: new TimeSpan(1, 30, 0));
@@ -188,7 +173,7 @@ public sealed class MultiVideoPlannerTests
         var result = MultiVideoPlanner.Plan(new[] { seg }, new[] { late, early });
         Assert.Single(result.Assigned);
         // 'late' is at index 0 after the caller's ordering; 'early' is index 1.
-        // Planner should pick the smaller RelativeStart and index 1.
-        Assert.Equal(1, result.Assigned[0].SourceIndex);
+        // Planner should pick the smaller RelativeStart (10 min into 'late') and index 0.
+        Assert.Equal(0, result.Assigned[0].SourceIndex);
     }
 }
