@@ -90,7 +90,7 @@ internal static class UpdaterArguments
     {
         try
         {
-            var processPath = Environment.ProcessPath;
+            var processPath = Application.ExecutablePath;
             if (!string.IsNullOrWhiteSpace(processPath))
             {
                 var processDir = Path.GetDirectoryName(processPath);

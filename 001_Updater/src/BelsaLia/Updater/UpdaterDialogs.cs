@@ -178,7 +178,7 @@ internal static class UpdaterDialogs
     {
         try
         {
-            var executablePath = Environment.ProcessPath;
+            var executablePath = Application.ExecutablePath;
             if (!string.IsNullOrWhiteSpace(executablePath) && File.Exists(executablePath))
             {
                 // The extracted icon is cloned so the returned copy outlives the disposed

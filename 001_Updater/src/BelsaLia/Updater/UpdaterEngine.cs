@@ -12,7 +12,10 @@ namespace BelsaLia.Updater;
 internal sealed class UpdaterEngine
 {
     private const string UpdaterAppId = "belsalia-updater";
-    private const string TradeRecorderMetadataUrl = "https://updates.example/trade-recorder-update.json";
+    private static readonly string TradeRecorderMetadataUrl =
+        Environment.GetEnvironmentVariable("BELSALIA_TRADE_RECORDER_METADATA_URL")?.Trim() is { Length: > 0 } metadataUrl
+            ? metadataUrl
+            : "https://updates.example/trade-recorder-update.json";
 
     private readonly UpdaterOptions _options;
     private readonly UpdateManifestClient _manifestClient;
@@ -159,7 +162,7 @@ internal sealed class UpdaterEngine
 
         try
         {
-            var exePath = Environment.ProcessPath;
+            var exePath = WinForms.Application.ExecutablePath;
             if (string.IsNullOrWhiteSpace(exePath))
             {
                 throw new InvalidOperationException("Could not resolve updater executable path.");
@@ -359,7 +362,7 @@ internal sealed class UpdaterEngine
 
                 if (!process.HasExited)
                 {
-                    process.Kill(entireProcessTree: true);
+                    process.Kill();
                     await Task.Run(() => process.WaitForExit(5000), cancellationToken).ConfigureAwait(false);
                 }
             }
@@ -414,7 +417,7 @@ internal sealed class UpdaterEngine
                 return null;
             }
 
-            await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+            using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
             var manifest = await JsonSerializer.DeserializeAsync<TradeRecorderInstallerManifest>(stream, cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
 
@@ -574,7 +577,7 @@ internal sealed class UpdaterEngine
             updaterExePath: updaterExePath,
             relaunchArgs: relaunchArgs);
 
-        await File.WriteAllTextAsync(scriptPath, script, Encoding.ASCII, cancellationToken).ConfigureAwait(false);
+        File.WriteAllText(scriptPath, script, Encoding.ASCII);
 
         var startInfo = new ProcessStartInfo
         {
@@ -897,9 +900,9 @@ internal sealed class UpdaterEngine
             .ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
 
-        await using var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-        await using var destination = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None);
-        await source.CopyToAsync(destination, cancellationToken).ConfigureAwait(false);
+        using var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+        using var destination = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None);
+        await source.CopyToAsync(destination, 81920, cancellationToken).ConfigureAwait(false);
     }
 
     private void CleanupLegacyFiles()
@@ -1045,15 +1048,15 @@ internal sealed class UpdaterEngine
 
     private static async Task<string> ComputeSha256HexAsync(string filePath, CancellationToken cancellationToken)
     {
-        await using var stream = File.OpenRead(filePath);
+        using var stream = File.OpenRead(filePath);
         using var sha = SHA256.Create();
-        var hash = await sha.ComputeHashAsync(stream, cancellationToken).ConfigureAwait(false);
-        return Convert.ToHexString(hash).ToLowerInvariant();
+        var hash = await Task.Run(() => sha.ComputeHash(stream), cancellationToken).ConfigureAwait(false);
+        return BitConverter.ToString(hash).Replace("-", string.Empty).ToLowerInvariant();
     }
 
     private static string EnsureTrailingSeparator(string path)
     {
-        if (path.EndsWith(Path.DirectorySeparatorChar) || path.EndsWith(Path.AltDirectorySeparatorChar))
+        if (path.EndsWith(Path.DirectorySeparatorChar.ToString()) || path.EndsWith(Path.AltDirectorySeparatorChar.ToString()))
         {
             return path;
         }
