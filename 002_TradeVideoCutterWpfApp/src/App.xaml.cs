@@ -38,7 +38,7 @@ namespace TradeVideoCutter.WpfApp
                 AppId = "trade-video-cutter",
                 ProductDisplayName = "Trade Video Cutter",
 
-                RequiredTier = LicenseTier.Pro,
+                RequiredTier = LicenseTier.Tier2,
 
                 UpdateInstallRoot = updateOptions.InstallRoot,
                 UpdateCurrentVersion = updateOptions.CurrentVersion,
