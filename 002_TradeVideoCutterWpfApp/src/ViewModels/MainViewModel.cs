@@ -330,15 +330,15 @@ public sealed class MainViewModel : ObservableObject
         {
             suggested = _computed.TradePairs
                 .Select(p => new CutSegment(
-                    tradeNumber: p.TradeNumber,
-                    symbol: p.Symbol,
-                    entryTime: p.EntryTime,
-                    exitTime: p.ExitTime,
-                    preSeconds: DefaultPreSeconds,
-                    postSeconds: DefaultPostSeconds,
-                    totalPnl: p.TotalPnl,
-                    resultTag: p.ResultTag ?? "",
-                    notes: ""))
+                    TradeNumber: p.TradeNumber,
+                    Symbol: p.Symbol,
+                    EntryTime: p.EntryTime,
+                    ExitTime: p.ExitTime,
+                    PreSeconds: DefaultPreSeconds,
+                    PostSeconds: DefaultPostSeconds,
+                    TotalPnl: p.TotalPnl,
+                    ResultTag: p.ResultTag ?? "",
+                    Notes: ""))
                 .ToList();
         }
         else
@@ -468,15 +468,15 @@ public sealed class MainViewModel : ObservableObject
                 pnl = p;
 
             list.Add(new CutSegment(
-                tradeNumber: row.TradeNumber,
-                symbol: (row.Symbol ?? "").Trim().ToUpperInvariant(),
-                entryTime: entry,
-                exitTime: exit,
-                preSeconds: row.PreSeconds,
-                postSeconds: row.PostSeconds,
-                totalPnl: pnl,
-                resultTag: string.IsNullOrWhiteSpace(row.ResultTag) ? "" : row.ResultTag,
-                notes: row.Notes ?? ""
+                TradeNumber: row.TradeNumber,
+                Symbol: (row.Symbol ?? "").Trim().ToUpperInvariant(),
+                EntryTime: entry,
+                ExitTime: exit,
+                PreSeconds: row.PreSeconds,
+                PostSeconds: row.PostSeconds,
+                TotalPnl: pnl,
+                ResultTag: string.IsNullOrWhiteSpace(row.ResultTag) ? "" : row.ResultTag,
+                Notes: row.Notes ?? ""
             ));
         }
 
@@ -512,15 +512,15 @@ public sealed class MainViewModel : ObservableObject
                 : "Rejected/Cancelled";
 
             rows.Add(new CutSegment(
-                tradeNumber: next++,
-                symbol: ev.Symbol,
-                entryTime: ev.TimeOfDay,
-                exitTime: ev.TimeOfDay.Add(TimeSpan.FromSeconds(1)),
-                preSeconds: defaultPreSeconds,
-                postSeconds: defaultPostSeconds,
-                totalPnl: null,
-                resultTag: status,
-                notes: $"Non-filled order ({status}). Unchecked by default."
+                TradeNumber: next++,
+                Symbol: ev.Symbol,
+                EntryTime: ev.TimeOfDay,
+                ExitTime: ev.TimeOfDay.Add(TimeSpan.FromSeconds(1)),
+                PreSeconds: defaultPreSeconds,
+                PostSeconds: defaultPostSeconds,
+                TotalPnl: null,
+                ResultTag: status,
+                Notes: $"Non-filled order ({status}). Unchecked by default."
             ));
         }
 
