@@ -6,8 +6,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using TradeMetricsApp.Models;
 using TradeMetricsApp.Services;
-using BelsaLia.Updates;
-using BelsaLia.Licensing;
 
 namespace TradeMetricsApp;
 

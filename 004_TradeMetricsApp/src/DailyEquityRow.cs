@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TradeMetricsApp.Models;
 using TradeMetricsApp.Services;
-using BelsaLia.Licensing;
-using BelsaLia.Updates;
 
 namespace TradeMetricsApp;
 

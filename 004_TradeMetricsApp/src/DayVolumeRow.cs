@@ -1,5 +1,4 @@
 using System;
-using TradeMetricsApp.Dialogs;
 using TradeMetricsApp.Models;
 using TradeMetricsApp.Services;
 using System.Windows;

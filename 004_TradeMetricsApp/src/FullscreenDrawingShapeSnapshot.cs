@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
-using TradeMetricsApp.Localization;
 
 namespace TradeMetricsApp
 {

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Windows;
 using Microsoft.Win32;
-using BelsaLia.Licensing;
-using BelsaLia.Updates;
 
 namespace TradeMetricsApp;
 

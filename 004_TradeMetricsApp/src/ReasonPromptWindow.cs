@@ -27,9 +27,6 @@ using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using VerticalAlignment = System.Windows.VerticalAlignment;
-using BelsaLia.Updates;
-using BelsaLia.Updates.Connectivity;
-using BelsaLia.Licensing;
 
 namespace TradeMetricsApp
 {

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using ClosedXML.Excel;
 using TradeMetricsApp.Models;
@@ -569,7 +570,9 @@ public sealed class ExcelTradeParser
 
     private static bool TryParsePercentage(IXLCell cell, out decimal value)
     {
-        if (cell.TryGetValue<decimal>(out var number))
+        // Only number cells take the numeric branches: ClosedXML already reads the text "5%" as
+        // 0.05, which the text branch below handles.
+        if (cell.DataType == XLDataType.Number && cell.TryGetValue<decimal>(out var number))
         {
             var numberFormat = cell.Style.NumberFormat.Format ?? string.Empty;
             // A cell formatted as percent already holds the ratio (5% is stored as 0.05). An
@@ -578,7 +581,7 @@ public sealed class ExcelTradeParser
             return true;
         }
 
-        if (cell.TryGetValue<double>(out var doubleValue))
+        if (cell.DataType == XLDataType.Number && cell.TryGetValue<double>(out var doubleValue))
         {
             var number2 = Convert.ToDecimal(doubleValue);
             var numberFormat = cell.Style.NumberFormat.Format ?? string.Empty;

@@ -1004,7 +1004,7 @@ public sealed class TradeReasonService
 }
 
 /// <summary>
-/// Location names the store used ("Workbook tab", "Sidecar file", "Local cache"), or "none" when
+/// StorageTarget names the store used ("Workbook tab", "Sidecar file", "Local cache"), or "none" when
 /// the save fails.
 /// </summary>
-public record SaveReasonResult(bool Success, string Location, string Message);
+public record SaveReasonResult(bool Success, string StorageTarget, string Message);
