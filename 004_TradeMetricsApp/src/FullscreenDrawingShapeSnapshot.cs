@@ -13,7 +13,7 @@ namespace TradeMetricsApp
     /// <summary>
     /// Record equality compares Points by list reference, not contents, so two snapshots with equal
     /// coordinates in separate lists are unequal. The optional Start, End and Bounds members may
-    /// each be null.
+    /// each be null, and Points is null for shapes drawn from two points.
     /// </summary>
     public sealed record FullscreenDrawingShapeSnapshot(
         DrawingShapeKind ShapeKind,
@@ -23,7 +23,7 @@ namespace TradeMetricsApp
         bool FadeEnabled,
         TimeSpan Lifetime,
         TimeSpan ElapsedAge,
-        IReadOnlyList<Point> Points,
+        IReadOnlyList<Point>? Points,
         Point? StartPoint,
         Point? EndPoint,
         Rect? BoundsRect);

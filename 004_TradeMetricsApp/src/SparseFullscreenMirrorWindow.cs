@@ -155,7 +155,7 @@ internal sealed class SparseFullscreenMirrorWindow : Window
 
     public Task<bool> FrameStepBackwardAsync() => _player.FrameStepBackwardAsync();
 
-    public Task<MpvPlaybackState> GetPlaybackStateAsync() => _player.GetPlaybackStateAsync();
+    public Task<MpvPlaybackState?> GetPlaybackStateAsync() => _player.GetPlaybackStateAsync();
 
     public void StopPlayback() => _player.Stop();
 
