@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using TradeMetricsPlayer.Services;
+using TradeMetricsApp.Services;
 using Forms = System.Windows.Forms;
 
 namespace TradeMetricsPlayer;
@@ -605,7 +605,7 @@ public partial class FullscreenVideoWindow : Window
 
         Point point = e.GetPosition(this);
 
-        BeginPendingDrawStroke(isRight: false, point);
+        BeginPendingDrawStroke(isRightButton: false, point);
         if (_drawingStrokes.Count > 0)
         {
             EnsureDrawingOverlayPopupVisible(forceReopen: true);
@@ -646,7 +646,7 @@ public partial class FullscreenVideoWindow : Window
     {
         Point point = e.GetPosition(this);
 
-        BeginPendingDrawStroke(isRight: true, point);
+        BeginPendingDrawStroke(isRightButton: true, point);
         if (_drawingStrokes.Count > 0)
         {
             EnsureDrawingOverlayPopupVisible(forceReopen: true);
@@ -665,12 +665,12 @@ public partial class FullscreenVideoWindow : Window
 
     private void Window_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        EndDrawStroke(isRight: false);
+        EndDrawStroke(isRightButton: false);
     }
 
     private void Window_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
     {
-        EndDrawStroke(isRight: true);
+        EndDrawStroke(isRightButton: true);
     }
 
     /// <summary>

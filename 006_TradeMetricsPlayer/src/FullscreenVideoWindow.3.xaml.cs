@@ -8,7 +8,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
-using TradeMetricsPlayer.Services;
+using TradeMetricsApp.Services;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;

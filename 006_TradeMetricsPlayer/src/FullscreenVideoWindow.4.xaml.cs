@@ -10,7 +10,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using TradeMetricsPlayer.Services;
+using TradeMetricsApp.Services;
 
 namespace TradeMetricsPlayer
 {
@@ -216,7 +216,7 @@ namespace TradeMetricsPlayer
         private bool TryCreateCropPixels(
             RecordingLayoutInfo layout,
             RecordingLayoutDisplayRect display,
-            out Services.CropPixels crop)
+            out CropPixels crop)
         {
             crop = default;
             // The crop cannot be scaled before the video's pixel size is known, so it fails while
@@ -346,11 +346,11 @@ namespace TradeMetricsPlayer
                 layout = new RecordingLayoutInfo(
                     canvasWidth,
                     canvasHeight,
-                    displayCount: displayRects.Count,
-                    displayUnionAspectRatio: canvasWidth / (double)canvasHeight,
-                    compact: compact,
-                    emptyCount: Math.Max(0, emptyCount),
-                    displayRects: displayRects);
+                    DisplayCount: displayRects.Count,
+                    UsedAspectRatio: canvasWidth / (double)canvasHeight,
+                    Compact: compact,
+                    EmptyCount: Math.Max(0, emptyCount),
+                    Displays: displayRects);
                 return true;
             }
             catch
@@ -504,8 +504,8 @@ namespace TradeMetricsPlayer
                 _selectedDrawingColor,
                 _selectedDrawingThicknessDip,
                 _selectedDrawingFadeLifetime,
-                fillSolid: true,
-                fadeEnabled: false);
+                fillSolid: false,
+                fadeEnabled: true);
         }
 
         /// <summary>
@@ -578,7 +578,7 @@ namespace TradeMetricsPlayer
             // A new local stroke becomes the latest drawing, so the next undo targets this window
             // first and not a mirror.
             _lastDrawingMirrorWindow = null;
-            EnsureDrawingOverlayPopupVisible(forceShow: true);
+            EnsureDrawingOverlayPopupVisible(forceReopen: true);
             return stroke;
         }
 
@@ -828,8 +828,9 @@ namespace TradeMetricsPlayer
                             stroke.Lifetime,
                             age,
                             polyline.Points.ToList(),
-                            stroke.StartPoint,
-                            polyline.Points.Count > 0 ? polyline.Points[^1] : stroke.StartPoint);
+                            StartPoint: stroke.StartPoint,
+                            EndPoint: polyline.Points.Count > 0 ? polyline.Points[^1] : stroke.StartPoint,
+                            BoundsRect: null);
                     }
 
                     break;
@@ -845,8 +846,10 @@ namespace TradeMetricsPlayer
                             stroke.FadeEnabled,
                             stroke.Lifetime,
                             age,
-                            startPoint: new System.Windows.Point(line.X1, line.Y1),
-                            endPoint: new System.Windows.Point(line.X2, line.Y2));
+                            Points: null,
+                            StartPoint: new System.Windows.Point(line.X1, line.Y1),
+                            EndPoint: new System.Windows.Point(line.X2, line.Y2),
+                            BoundsRect: null);
                     }
 
                     break;
@@ -864,8 +867,10 @@ namespace TradeMetricsPlayer
                             stroke.FadeEnabled,
                             stroke.Lifetime,
                             age,
-                            startPoint: stroke.StartPoint,
-                            bounds: new System.Windows.Rect(
+                            Points: null,
+                            StartPoint: stroke.StartPoint,
+                            EndPoint: null,
+                            BoundsRect: new System.Windows.Rect(
                                 System.Windows.Controls.Canvas.GetLeft(shape),
                                 System.Windows.Controls.Canvas.GetTop(shape),
                                 shape.Width,

@@ -6,9 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using TradeMetricsPlayer.Controls;
+using TradeMetricsApp.Controls;
 
 namespace TradeMetricsPlayer
 {
@@ -17,6 +18,45 @@ namespace TradeMetricsPlayer
         private static readonly TimeSpan ControlsHideDelay = TimeSpan.FromSeconds(10);
         private static readonly TimeSpan OrangeDrawLifetime = TimeSpan.FromMinutes(1);
         private static readonly TimeSpan GreenDrawLifetime = TimeSpan.FromMinutes(5);
+        private static readonly Brush BarBackground = new SolidColorBrush(Color.FromArgb(0xE6, 0x11, 0x18, 0x27));
+
+        // The view below is built in code; these are its elements.
+        private bool _contentLoaded;
+        private Grid RootGrid = null!;
+        private MpvHostControl FullscreenHost = null!;
+        private Canvas DrawingOverlayCanvas = null!;
+        private Border DrawingOverlayRoot = null!;
+        private Popup DrawingOverlayPopup = null!;
+        private Button DrawColorOrangeButton = null!;
+        private Button DrawColorGreenButton = null!;
+        private Button DrawColorBlueButton = null!;
+        private Button DrawColorPinkButton = null!;
+        private Button DrawColorWhiteButton = null!;
+        private Button DrawColorBlackButton = null!;
+        private Button DrawColorRedButton = null!;
+        private Button DrawToolFreehandButton = null!;
+        private Button DrawToolLineButton = null!;
+        private Button DrawToolArrowButton = null!;
+        private Button DrawToolRectButton = null!;
+        private Button DrawToolEllipseButton = null!;
+        private Button DrawThickness2Button = null!;
+        private Button DrawThickness4Button = null!;
+        private Button DrawThickness6Button = null!;
+        private Button DrawThickness10Button = null!;
+        private Button DrawFade30Button = null!;
+        private Button DrawFade60Button = null!;
+        private Button DrawFade300Button = null!;
+        private Button DrawUndoButton = null!;
+        private Border DrawingToolbarBorder = null!;
+        private Popup DrawingToolbarPopup = null!;
+        private Button PlayPauseButton = null!;
+        private Button ToggleMonitorScopeButton = null!;
+        private TextBlock SpeedTextBlock = null!;
+        private TextBlock TimeTextBlock = null!;
+        private CheckBox ScreenEfficiencyCheckBox = null!;
+        private Slider SeekSlider = null!;
+        private Border ControlsAreaBorder = null!;
+        private Popup ControlsPopup = null!;
 
         public void InitializeComponent()
         {
@@ -26,6 +66,12 @@ namespace TradeMetricsPlayer
             }
 
             _contentLoaded = true;
+
+            // A borderless, black, topmost window; the caller sizes it over the monitors.
+            WindowStyle = WindowStyle.None;
+            ResizeMode = ResizeMode.NoResize;
+            Background = Brushes.Black;
+            Topmost = true;
 
             MouseMove += Window_MouseMove;
             PreviewMouseLeftButtonDown += Window_PreviewMouseLeftButtonDown;
@@ -44,26 +90,26 @@ namespace TradeMetricsPlayer
             DrawingOverlayPopup = new Popup { Child = DrawingOverlayRoot };
             RootGrid.Children.Add(DrawingOverlayPopup);
 
-            DrawColorOrangeButton = CreateLayoutButton(DrawColorButton_Click);
-            DrawColorGreenButton = CreateLayoutButton(DrawColorButton_Click);
-            DrawColorBlueButton = CreateLayoutButton(DrawColorButton_Click);
-            DrawColorPinkButton = CreateLayoutButton(DrawColorButton_Click);
-            DrawColorWhiteButton = CreateLayoutButton(DrawColorButton_Click);
-            DrawColorBlackButton = CreateLayoutButton(DrawColorButton_Click);
-            DrawColorRedButton = CreateLayoutButton(DrawColorButton_Click);
-            DrawToolFreehandButton = CreateLayoutButton(DrawToolButton_Click);
-            DrawToolLineButton = CreateLayoutButton(DrawToolButton_Click);
-            DrawToolArrowButton = CreateLayoutButton(DrawToolButton_Click);
-            DrawToolRectButton = CreateLayoutButton(DrawToolButton_Click);
-            DrawToolEllipseButton = CreateLayoutButton(DrawToolButton_Click);
-            DrawThickness2Button = CreateLayoutButton(DrawThicknessButton_Click);
-            DrawThickness4Button = CreateLayoutButton(DrawThicknessButton_Click);
-            DrawThickness6Button = CreateLayoutButton(DrawThicknessButton_Click);
-            DrawThickness10Button = CreateLayoutButton(DrawThicknessButton_Click);
-            DrawFade30Button = CreateLayoutButton(DrawFadeButton_Click);
-            DrawFade60Button = CreateLayoutButton(DrawFadeButton_Click);
-            DrawFade300Button = CreateLayoutButton(DrawFadeButton_Click);
-            DrawUndoButton = CreateLayoutButton(DrawUndoButton_Click);
+            DrawColorOrangeButton = CreateColorButton("Orange");
+            DrawColorGreenButton = CreateColorButton("LimeGreen");
+            DrawColorBlueButton = CreateColorButton("#38BDF8");
+            DrawColorPinkButton = CreateColorButton("#F472B6");
+            DrawColorWhiteButton = CreateColorButton("White");
+            DrawColorBlackButton = CreateColorButton("Black");
+            DrawColorRedButton = CreateColorButton("#EF4444");
+            DrawToolFreehandButton = CreateLayoutButton(DrawToolButton_Click, "Pen", "Freehand");
+            DrawToolLineButton = CreateLayoutButton(DrawToolButton_Click, "Line", "Line");
+            DrawToolArrowButton = CreateLayoutButton(DrawToolButton_Click, "Arrow", "Arrow");
+            DrawToolRectButton = CreateLayoutButton(DrawToolButton_Click, "Rect", "Rectangle");
+            DrawToolEllipseButton = CreateLayoutButton(DrawToolButton_Click, "Ellipse", "Ellipse");
+            DrawThickness2Button = CreateLayoutButton(DrawThicknessButton_Click, "2", "2");
+            DrawThickness4Button = CreateLayoutButton(DrawThicknessButton_Click, "4", "4");
+            DrawThickness6Button = CreateLayoutButton(DrawThicknessButton_Click, "6", "6");
+            DrawThickness10Button = CreateLayoutButton(DrawThicknessButton_Click, "10", "10");
+            DrawFade30Button = CreateLayoutButton(DrawFadeButton_Click, "30s", "30");
+            DrawFade60Button = CreateLayoutButton(DrawFadeButton_Click, "1m", "60");
+            DrawFade300Button = CreateLayoutButton(DrawFadeButton_Click, "5m", "300");
+            DrawUndoButton = CreateLayoutButton(DrawUndoButton_Click, "Undo");
 
             var toolbarPanel = new StackPanel { Orientation = Orientation.Horizontal };
             toolbarPanel.Children.Add(DrawColorOrangeButton);
@@ -87,7 +133,7 @@ namespace TradeMetricsPlayer
             toolbarPanel.Children.Add(DrawFade300Button);
             toolbarPanel.Children.Add(DrawUndoButton);
 
-            DrawingToolbarBorder = new Border { Child = toolbarPanel };
+            DrawingToolbarBorder = new Border { Child = toolbarPanel, Background = BarBackground, Padding = new Thickness(6), CornerRadius = new CornerRadius(6) };
             DrawingToolbarBorder.MouseEnter += DrawingToolbarBorder_MouseEnter;
             DrawingToolbarBorder.MouseLeave += DrawingToolbarBorder_MouseLeave;
             DrawingToolbarBorder.PreviewMouseLeftButtonDown += DrawingToolbarBorder_PreviewMouseLeftButtonDown;
@@ -96,15 +142,22 @@ namespace TradeMetricsPlayer
             DrawingToolbarPopup = new Popup { Child = DrawingToolbarBorder };
             RootGrid.Children.Add(DrawingToolbarPopup);
 
-            PlayPauseButton = CreateLayoutButton(PlayPause_Click);
-            var seekBackButton = CreateLayoutButton(SeekBack_Click);
-            var frameBackButton = CreateLayoutButton(FrameBack_Click);
-            ToggleMonitorScopeButton = CreateLayoutButton(ToggleMonitorScope_Click);
-            SpeedTextBlock = new TextBlock();
-            ScreenEfficiencyCheckBox = new CheckBox();
+            PlayPauseButton = CreateLayoutButton(PlayPause_Click, "Pause");
+            var seekBackButton = CreateLayoutButton(SeekBack_Click, "-10s");
+            var frameBackButton = CreateLayoutButton(FrameBack_Click, "< Frame");
+            ToggleMonitorScopeButton = CreateLayoutButton(ToggleMonitorScope_Click, "To Needed Screens");
+            SpeedTextBlock = new TextBlock { Text = "1x", Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 0) };
+            ScreenEfficiencyCheckBox = new CheckBox
+            {
+                Content = "Screen efficiency",
+                IsChecked = _screenEfficiencyModeEnabled,
+                Foreground = Brushes.White,
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(8, 0, 8, 0)
+            };
             ScreenEfficiencyCheckBox.Click += ScreenEfficiencyCheckBox_Click;
-            var frameForwardButton = CreateLayoutButton(FrameForward_Click);
-            var seekForwardButton = CreateLayoutButton(SeekForward_Click);
+            var frameForwardButton = CreateLayoutButton(FrameForward_Click, "Frame >");
+            var seekForwardButton = CreateLayoutButton(SeekForward_Click, "+10s");
 
             var buttonRow = new StackPanel { Orientation = Orientation.Horizontal };
             buttonRow.Children.Add(PlayPauseButton);
@@ -115,19 +168,20 @@ namespace TradeMetricsPlayer
             buttonRow.Children.Add(ScreenEfficiencyCheckBox);
             buttonRow.Children.Add(frameForwardButton);
             buttonRow.Children.Add(seekForwardButton);
-            for (var i = 0; i < 6; i++)
+            foreach (var speed in new[] { "0.25", "0.5", "1", "1.5", "2", "4" })
             {
-                buttonRow.Children.Add(CreateLayoutButton(SpeedButton_Click));
+                buttonRow.Children.Add(CreateLayoutButton(SpeedButton_Click, speed + "x", speed));
             }
 
-            SeekSlider = new Slider();
+            SeekSlider = new Slider { Minimum = 0, Maximum = 1, IsMoveToPointEnabled = true, Margin = new Thickness(0, 6, 0, 0) };
             SeekSlider.PreviewMouseLeftButtonDown += SeekSlider_PreviewMouseLeftButtonDown;
             SeekSlider.PreviewMouseMove += SeekSlider_PreviewMouseMove;
             SeekSlider.PreviewMouseLeftButtonUp += SeekSlider_PreviewMouseLeftButtonUp;
             SeekSlider.LostMouseCapture += SeekSlider_LostMouseCapture;
             SeekSlider.ValueChanged += SeekSlider_ValueChanged;
-            TimeTextBlock = new TextBlock();
-            var closeButton = CreateLayoutButton(Close_Click);
+            TimeTextBlock = new TextBlock { Text = "00:00 / --:--", Foreground = Brushes.White, Margin = new Thickness(0, 4, 0, 4) };
+            var closeButton = CreateLayoutButton(Close_Click, "Close (Esc)");
+            closeButton.HorizontalAlignment = HorizontalAlignment.Right;
 
             var controlsPanel = new StackPanel();
             controlsPanel.Children.Add(buttonRow);
@@ -135,7 +189,7 @@ namespace TradeMetricsPlayer
             controlsPanel.Children.Add(TimeTextBlock);
             controlsPanel.Children.Add(closeButton);
 
-            ControlsAreaBorder = new Border { Child = controlsPanel };
+            ControlsAreaBorder = new Border { Child = controlsPanel, Background = BarBackground, Padding = new Thickness(8), CornerRadius = new CornerRadius(6) };
             ControlsAreaBorder.PreviewMouseLeftButtonDown += ControlsAreaBorder_PreviewMouseLeftButtonDown;
             ControlsAreaBorder.PreviewMouseRightButtonDown += ControlsAreaBorder_PreviewMouseRightButtonDown;
             ControlsAreaBorder.PreviewMouseLeftButtonUp += ControlsAreaBorder_PreviewMouseLeftButtonUp;
@@ -147,11 +201,18 @@ namespace TradeMetricsPlayer
             Content = RootGrid;
         }
 
-        private static Button CreateLayoutButton(RoutedEventHandler clickHandler)
+        /// <summary>The Tag is what the click handler reads (a tool name, a number or a colour).</summary>
+        private static Button CreateLayoutButton(RoutedEventHandler clickHandler, object? content = null, string? tag = null)
         {
-            var button = new Button();
+            var button = new Button { Content = content, Tag = tag, MinWidth = 34, Padding = new Thickness(8, 3, 8, 3), Margin = new Thickness(2) };
             button.Click += clickHandler;
             return button;
+        }
+
+        private Button CreateColorButton(string colorTag)
+        {
+            var swatch = new Rectangle { Width = 16, Height = 16, Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colorTag)) };
+            return CreateLayoutButton(DrawColorButton_Click, swatch, colorTag);
         }
 
         /// <summary>
@@ -318,6 +379,9 @@ namespace TradeMetricsPlayer
             {
                 _sparseMirrorWindows[i].RestoreDrawingSnapshot(_initialDrawingSessionSnapshot.Mirrors[i]);
             }
+
+            // Restored once: a later restart of playback (scope or efficiency toggle) keeps what is drawn now.
+            _initialDrawingSessionSnapshot = null;
         }
 
         private FullscreenDrawingWindowSnapshot ExportLocalDrawingSnapshot()
@@ -441,7 +505,5 @@ namespace TradeMetricsPlayer
         }
 
         private readonly record struct LocalMonitorGridCell(int ScreenIndex, int Row, int Col, Rect BoundsDip);
-
-        private readonly record struct TemplateGridCell(int Row, int Col, RecordingLayoutDisplayRect Display);
     }
 }

@@ -15,7 +15,7 @@ using Cursors = System.Windows.Input.Cursors;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
 using Screen = System.Windows.Forms.Screen;
-using TradeMetricsPlayer.Services;
+using TradeMetricsApp.Services;
 
 namespace TradeMetricsPlayer;
 

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using TradeMetricsPlayer.Services;
+using TradeMetricsApp.Services;
 
 namespace TradeMetricsPlayer;
 

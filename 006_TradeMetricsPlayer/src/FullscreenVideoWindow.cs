@@ -6,8 +6,8 @@ using System.Windows.Forms;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using TradeMetricsPlayer.Controls;
-using TradeMetricsPlayer.Services;
+using TradeMetricsApp.Controls;
+using TradeMetricsApp.Services;
 
 namespace TradeMetricsPlayer;
 
@@ -202,7 +202,7 @@ public partial class FullscreenVideoWindow : Window
                 return;
             }
 
-            EnsureBottomControlsVisible(forceShow: true, targetBoundsOverride: bounds);
+            EnsureBottomControlsVisible(forceReopen: true, targetBounds: bounds);
         }));
     }
 
@@ -293,7 +293,7 @@ public partial class FullscreenVideoWindow : Window
 
         // Unless efficiency mode is on, empty slots in the recording keep their place so the grid
         // shape matches the original.
-        var templateCells = BuildTemplateCells(layout, preferFullGridShape: !_screenEfficiencyModeEnabled && layout.EmptyCount > 0);
+        var templateCells = BuildTemplateCells(layout, preserveGaps: !_screenEfficiencyModeEnabled && layout.EmptyCount > 0);
         if (templateCells.Count <= 1)
         {
             return null;

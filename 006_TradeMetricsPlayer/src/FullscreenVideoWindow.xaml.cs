@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
@@ -9,8 +10,8 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using TradeMetricsPlayer.Controls;
-using TradeMetricsPlayer.Services;
+using TradeMetricsApp.Controls;
+using TradeMetricsApp.Services;
 
 namespace TradeMetricsPlayer;
 
@@ -31,7 +32,7 @@ public partial class FullscreenVideoWindow : Window
     private readonly DispatcherTimer _controlsHideTimer;
     private readonly DispatcherTimer _realtimeSeekTimer;
     private readonly DispatcherTimer _drawingFadeTimer;
-    private readonly FullscreenDrawingSessionSnapshot? _initialDrawingSessionSnapshot;
+    private FullscreenDrawingSessionSnapshot? _initialDrawingSessionSnapshot;
     private bool _shutdownInProgress;
     private bool _shutdownCompleted;
     private bool _allowClose;
@@ -95,7 +96,10 @@ public partial class FullscreenVideoWindow : Window
     public bool ResumePaused { get; private set; }
     public FullscreenDrawingSessionSnapshot? DrawingSessionSnapshot { get; private set; }
 
-    public FullscreenVideoWindow(string videoPath, string mpvPath, Rect bounds, Rect controlsBounds, double startSeconds = 0, bool startPaused = false, bool startAllMonitors = false, int? initialVideoPixelWidth = null, int? initialVideoPixelHeight = null, string? recordingLayoutMetadataJson = null, FullscreenDrawingSessionSnapshot? initialDrawingSessionSnapshot = null)
+    /// <summary>
+    /// A null mpvPath leaves the mpv lookup to the service.
+    /// </summary>
+    public FullscreenVideoWindow(string videoPath, Rect bounds, Rect controlsBounds, double startSeconds = 0, bool startPaused = false, bool startAllMonitors = false, int? initialVideoPixelWidth = null, int? initialVideoPixelHeight = null, string? recordingLayoutMetadataJson = null, FullscreenDrawingSessionSnapshot? initialDrawingSessionSnapshot = null, string? mpvPath = null)
     {
         InitializeComponent();
         // The handledEventsToo registration lets playback shortcuts still work when a focused
@@ -194,7 +198,7 @@ public partial class FullscreenVideoWindow : Window
         _realtimeSeekTimer.Start();
         _drawingFadeTimer.Start();
         UpdateDrawingOverlayPopupPlacement();
-        EnsureDrawingOverlayPopupVisible(forceReposition: true);
+        EnsureDrawingOverlayPopupVisible(forceReopen: true);
         ShowControls();
         await RefreshPlaybackStateAsync();
     }
@@ -261,10 +265,13 @@ public partial class FullscreenVideoWindow : Window
 
     private void OnClosed(object? sender, EventArgs e)
     {
-        // This covers closes that skip the async path. The unsubscribe calls and timer stops can
-        // be repeated without harm, but the resume values are captured again from the current
-        // state.
-        PrepareForClose();
+        // This covers closes that skip the async path, which has already captured the resume
+        // values and the drawings while the mirrors still existed.
+        if (!_shutdownCompleted)
+        {
+            PrepareForClose();
+        }
+
         FinalizeCloseCleanup();
         _shutdownCompleted = true;
     }
@@ -444,7 +451,7 @@ public partial class FullscreenVideoWindow : Window
             return;
         }
 
-        if (!double.TryParse(speedTag, out var speed) || speed <= 0)
+        if (!double.TryParse(speedTag, NumberStyles.Float, CultureInfo.InvariantCulture, out var speed) || speed <= 0)
         {
             return;
         }

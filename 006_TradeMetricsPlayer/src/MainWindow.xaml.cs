@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -12,8 +13,8 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Windows.Media;
 using WinForms = System.Windows.Forms;
-using TradeMetricsPlayer.Controls;
-using TradeMetricsPlayer.Services;
+using TradeMetricsApp.Controls;
+using TradeMetricsApp.Services;
 
 namespace TradeMetricsPlayer;
 
@@ -296,7 +297,7 @@ public partial class MainWindow : Window
 
     private async void SpeedButton_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not FrameworkElement fe || fe.Tag is not string tag || !double.TryParse(tag, out var speed) || speed <= 0)
+        if (sender is not FrameworkElement fe || fe.Tag is not string tag || !double.TryParse(tag, NumberStyles.Float, CultureInfo.InvariantCulture, out var speed) || speed <= 0)
         {
             return;
         }
@@ -650,16 +651,15 @@ public partial class MainWindow : Window
 
         var window = new FullscreenVideoWindow(
             _currentVideoPath,
-            initialEmbedWindowHandle: null,
-            allBounds: allBounds,
-            targetBounds: targetBounds,
+            bounds: allBounds,
+            controlsBounds: targetBounds,
             startSeconds: startSeconds,
             startPaused: startPaused,
-            allMonitors: allMonitors,
-            initialVideoWidth: initialVideoWidth,
-            initialVideoHeight: initialVideoHeight,
-            initialDisplayLayoutJson: initialDisplayLayoutJson,
-            drawingSessionSnapshot: string.Equals(_fullscreenDrawingSnapshotVideoPath, _currentVideoPath, StringComparison.OrdinalIgnoreCase)
+            startAllMonitors: allMonitors,
+            initialVideoPixelWidth: initialVideoWidth,
+            initialVideoPixelHeight: initialVideoHeight,
+            recordingLayoutMetadataJson: initialDisplayLayoutJson,
+            initialDrawingSessionSnapshot: string.Equals(_fullscreenDrawingSnapshotVideoPath, _currentVideoPath, StringComparison.OrdinalIgnoreCase)
                 ? _fullscreenDrawingSnapshot
                 : null)
         {
