@@ -486,7 +486,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
 
         JournalTrades.Clear();
-        foreach (var row in OrderTradesByDayThenTime(rows, descending: true))
+        foreach (var row in OrderTradesByDayThenTime(rows, newestDaysFirst: true))
         {
             JournalTrades.Add(row);
         }

@@ -12,7 +12,6 @@ using System.IO;
 using System.Text.Json;
 using Microsoft.Win32;
 using ClosedXML.Excel;
-using BelsaLia.Updates;
 using TradeMetricsApp.Models;
 using TradeMetricsApp.Services;
 using Button = System.Windows.Controls.Button;

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using TradeMetricsApp.Models;
 using TradeMetricsApp.Services;
-using TradeMetricsApp.Views;
 using Microsoft.Win32;
 using ClosedXML.Excel;
 
@@ -283,9 +282,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     }
                     else
                     {
-                        // A non-decimal value leaves the cell empty but keeps its data type, so
+                        // A non-decimal value leaves the cell empty but keeps its formatting, so
                         // the row keeps its layout.
-                        cell.Clear(XLClearOptions.All & ~XLClearOptions.DataType);
+                        cell.Clear(XLClearOptions.Contents);
                     }
                 }
             }
@@ -323,9 +322,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         switch (value)
         {
             case null:
-                // A null clears the cell's content and style but keeps its data type, so an empty
-                // cell is left rather than "null".
-                cell.Clear(XLClearOptions.All & ~XLClearOptions.DataType);
+                // A null clears the cell's content, so an empty cell is left rather than "null".
+                cell.Clear(XLClearOptions.Contents);
                 break;
             case DateTime dateValue:
                 cell.Value = dateValue;

@@ -22,10 +22,6 @@ using TradeMetricsApp.Services;
 using WinFormsApp = System.Windows.Forms.Application;
 using WinFormsColorDialog = System.Windows.Forms.ColorDialog;
 using WinFormsMessageBox = System.Windows.Forms.MessageBox;
-using ModelAnalyticsReportRow = TradeMetricsApp.Models.AnalyticsReportRow;
-using ModelWorkbenchScenarioResult = TradeMetricsApp.Models.WorkbenchScenarioResult;
-using BelsaLia.Licensing.Services;
-using BelsaLia.Updates;
 using WinDrawing = System.Drawing;
 using WinWindowsFormsScreen = System.Windows.Forms.Screen;
 
@@ -328,13 +324,13 @@ public partial class MainWindow
         var fullscreen = new FullscreenVideoWindow(
             path,
             bounds: allMonitorsBounds,
-            displayFrameBounds: currentMonitorBounds,
+            controlsBounds: currentMonitorBounds,
             startSeconds: startPos,
             startPaused: startPaused,
-            useAllMonitors: allMonitors,
-            initialVideoWidth: initialVideoWidth,
-            initialVideoHeight: initialVideoHeight,
-            metadataLayoutBase64: metadataLayoutBase64,
+            startAllMonitors: allMonitors,
+            initialVideoPixelWidth: initialVideoWidth,
+            initialVideoPixelHeight: initialVideoHeight,
+            recordingLayoutMetadataJson: metadataLayoutBase64,
             initialDrawingSessionSnapshot: string.Equals(_fullscreenDrawingSnapshotVideoPath, path, StringComparison.OrdinalIgnoreCase)
                 ? _fullscreenDrawingSnapshot
                 : null)

@@ -367,7 +367,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            OpenTradeReviewForTrade(row.SourceTrade);
+            OpenTradeReviewForTrade(row.SourceTrade, playVideo: false);
             return;
         }
 

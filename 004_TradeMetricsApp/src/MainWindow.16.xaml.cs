@@ -50,8 +50,8 @@ namespace TradeMetricsApp
             // The date range is a single day because from and to both take the clicked date with
             // its time part removed.
             ApplyBreakdownDrilldown(
-                fromDate: clicked.Date.Date,
-                toDate: clicked.Date.Date,
+                startDate: clicked.Date.Date,
+                endDate: clicked.Date.Date,
                 status: $"Drilldown applied: day {dateKey}");
         }
 
@@ -80,8 +80,8 @@ namespace TradeMetricsApp
                 return;
 
             ApplyBreakdownDrilldown(
-                fromDate: date.Date,
-                toDate: date.Date,
+                startDate: date.Date,
+                endDate: date.Date,
                 status: $"Drilldown applied: day {bar.DateKey}");
         }
 
@@ -157,6 +157,26 @@ namespace TradeMetricsApp
             // itself has content to scroll; since the original event is already marked handled,
             // nothing else sees this wheel turn.
             scrollViewer?.RaiseEvent(forwarded);
+        }
+
+        /// <summary>
+        /// The nearest ancestor of type T, starting from the parent, so a caller can walk on from
+        /// a result. Text elements inside a cell are followed through their logical parent.
+        /// </summary>
+        private static T? FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            static DependencyObject? ParentOf(DependencyObject node) =>
+                node is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                    ? System.Windows.Media.VisualTreeHelper.GetParent(node)
+                    : LogicalTreeHelper.GetParent(node);
+
+            var current = ParentOf(child);
+            while (current is not null and not T)
+            {
+                current = ParentOf(current);
+            }
+
+            return current as T;
         }
 
         private static T? GetClickedRowItem<T>(object originalSource) where T : class

@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using BrushPath = System.Windows.Shapes.Path;
 using WpfImage = System.Windows.Controls.Image;
-using BelsaLia.Licensing;
-using BelsaLia.Updates;
 using System.ComponentModel;
 using System.Windows.Threading;
 

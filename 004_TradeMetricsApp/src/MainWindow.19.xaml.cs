@@ -7,8 +7,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using TradeMetricsApp.Models;
 using TradeMetricsApp.Services;
-using BelsaLia.Updates;
-using BelsaLia.Licensing;
 
 namespace TradeMetricsApp;
 

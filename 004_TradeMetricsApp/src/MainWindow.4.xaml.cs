@@ -20,10 +20,8 @@ using FormsNotifyIcon = System.Windows.Forms.NotifyIcon;
 using FormsContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using FormsToolStripSeparator = System.Windows.Forms.ToolStripSeparator;
 using FormsToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
-using TradeMetricsApp.Licensing;
 using TradeMetricsApp.Models;
 using TradeMetricsApp.Services;
-using BelsaLia.Updates;
 
 namespace TradeMetricsApp;
 

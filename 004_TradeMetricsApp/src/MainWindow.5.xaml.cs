@@ -15,8 +15,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using TradeMetricsApp.Models;
-using BelsaLia.Licensing;
-using BelsaLia.Updates;
 using Path = System.IO.Path;
 using DrawingSize = System.Drawing.Size;
 using DrawingImageFormat = System.Drawing.Imaging.ImageFormat;
@@ -28,8 +26,6 @@ namespace TradeMetricsApp
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        public decimal NetPnl { get; set; }
-
         private static (string Bucket, int SortOrder) ToHoldTimeBucket(TimeSpan hold)
         {
             // Fractions are floored and negative holds clamp to zero, so 29.9 seconds is still "<

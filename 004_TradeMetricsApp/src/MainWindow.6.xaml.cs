@@ -19,21 +19,6 @@ namespace TradeMetricsApp;
 
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
-    /// <summary>
-    /// Steps of the clear-date-filter cycle. The value held in _nextClearDateFilterStep names the
-    /// step to apply next. Direct edits to the start or end date resync it unless
-    /// _isApplyingClearDateFilterStep is set.
-    /// </summary>
-    private enum ClearDateFilterStep
-    {
-        FullyClear = 0,
-        AddYearStart,
-        AddYearEnd,
-        AddLastMonthStart,
-        AddLastMonthEnd,
-        BackToNoCustomDateRange
-    }
-
     public MainWindow()
     {
         InitializeComponent();
@@ -50,7 +35,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // ProfitTrifecta is built from an empty trade list before DataContext is set, so its
         // bindings never see null before the first scan.
         ProfitTrifecta = _profitTrifectaService.Build(Array.Empty<TradeRecord>(), DateOnly.FromDateTime(DateTime.Today));
-        DataContext = this;
 
         // The default date window runs from the start of the current year, with no end. Both
         // setters run their filters at this point, before any trades are loaded.
@@ -91,6 +75,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         });
         ReasonFilterOptions = new ObservableCollection<string>(new[] { "All" });
         TradeReasonOptions = new ObservableCollection<string>();
+
+        // The option lists raise no change notice, so the bindings are resolved only once they
+        // exist.
+        DataContext = this;
 
         // The theme is applied explicitly here because the field was seeded directly, and the
         // SelectedTheme setter never ran for the initial value.

@@ -15,10 +15,6 @@ using Microsoft.Win32;
 using TradeMetricsApp.Controls;
 using TradeMetricsApp.Models;
 using TradeMetricsApp.Services;
-using BelsaLia.Licensing;
-using BelsaLia.Licensing.Models;
-using BelsaLia.Updates;
-using BelsaLia.Updates.Models;
 using System.Windows.Media;
 using System.Windows.Threading;
 using WinFormsScreen = System.Windows.Forms.Screen;
@@ -488,7 +484,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (!string.IsNullOrWhiteSpace(_drilldownTimeBucketFilter))
         {
             filtered = filtered.Where(t => string.Equals(
-                ToTimeBucket15m(t.TradeDate.TimeOfDay).Key,
+                ToTimeBucket15m(t.TradeDate.TimeOfDay).Label,
                 _drilldownTimeBucketFilter,
                 StringComparison.Ordinal));
         }
@@ -498,7 +494,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // Trades with no entry price never match an active price bucket.
             filtered = filtered.Where(t => t.EntryPrice.HasValue &&
                                            string.Equals(
-                                               ToPriceBucket(t.EntryPrice.Value).Key,
+                                               ToPriceBucket(t.EntryPrice.Value).Bucket,
                                                _drilldownPriceBucketFilter,
                                                StringComparison.Ordinal));
         }
@@ -520,7 +516,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (!string.IsNullOrWhiteSpace(_drilldownSessionFilter))
         {
             filtered = filtered.Where(t => string.Equals(
-                ToSessionBucket(t.TradeDate.TimeOfDay).Key,
+                ToSessionBucket(t.TradeDate.TimeOfDay).Bucket,
                 _drilldownSessionFilter,
                 StringComparison.Ordinal));
         }
@@ -530,7 +526,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // Trades with no hold time never match an active hold-time bucket.
             filtered = filtered.Where(t => t.HoldTime.HasValue &&
                                            string.Equals(
-                                               ToHoldTimeBucket(t.HoldTime.Value).Key,
+                                               ToHoldTimeBucket(t.HoldTime.Value).Bucket,
                                                _drilldownHoldBucketFilter,
                                                StringComparison.Ordinal));
         }
@@ -541,7 +537,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // zero-quantity trades never match.
             filtered = filtered.Where(t => Math.Abs(t.Quantity) > 0 &&
                                            string.Equals(
-                                               ToQuantityBucket(Math.Abs(t.Quantity)).Key,
+                                               ToQuantityBucket(Math.Abs(t.Quantity)).Bucket,
                                                _drilldownSizeBucketFilter,
                                                StringComparison.Ordinal));
         }
@@ -549,7 +545,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (!string.IsNullOrWhiteSpace(_drilldownPnlBucketFilter))
         {
             filtered = filtered.Where(t =>
-                string.Equals(ToPnlBucket(t.NetPnl).Key, _drilldownPnlBucketFilter, StringComparison.Ordinal));
+                string.Equals(ToPnlBucket(t.NetPnl).Bucket, _drilldownPnlBucketFilter, StringComparison.Ordinal));
         }
 
         if (StartDateFilter.HasValue)
@@ -568,12 +564,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // uses the default day-then-time ordering.
         filtered = SelectedTradeSort switch
         {
-            "Date (Oldest)" => OrderTradesByDayThenTime(filtered, ascending: false),
+            "Date (Oldest)" => OrderTradesByDayThenTime(filtered, newestDaysFirst: false),
             "P&L (Highest)" => filtered.OrderByDescending(t => t.NetPnl).ThenByDescending(t => t.TradeDate),
             "P&L (Lowest)" => filtered.OrderBy(t => t.NetPnl).ThenByDescending(t => t.TradeDate),
             "Symbol (A-Z)" => filtered.OrderBy(t => t.Symbol).ThenByDescending(t => t.TradeDate),
             "Reason (A-Z)" => filtered.OrderBy(t => t.EntryReason).ThenByDescending(t => t.TradeDate),
-            _ => OrderTradesByDayThenTime(filtered, ascending: true)
+            _ => OrderTradesByDayThenTime(filtered, newestDaysFirst: true)
         };
 
         // The query is materialised once so the sort and filters are not re-evaluated while the

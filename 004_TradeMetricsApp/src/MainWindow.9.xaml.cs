@@ -13,8 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using BelsaLia.Licensing;
-using BelsaLia.Updates;
 using ClosedXML.Excel;
 using TradeMetricsApp.Models;
 using TradeMetricsApp.Services;
@@ -24,15 +22,6 @@ namespace TradeMetricsApp;
 
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
-    private readonly List<TradeRecord> _dateFilteredTrades = new();
-
-    public SymbolSummary SelectedSymbolSummary { get; set; } = new();
-    public string SymbolLabTimeStatus { get; set; } = "Select a symbol to view time-of-day edge.";
-    public string SymbolLabSessionStatus { get; set; } = "Select a symbol to view session segmentation.";
-    public string SymbolLabReasonStatus { get; set; } = "Select a symbol to view setup-reason edge.";
-    public string SymbolLabSetupStatus { get; set; } = "Select a symbol to view setup leaderboard.";
-    public decimal NetPnl { get; set; }
-
     private void RefreshSymbolLab()
     {
         // All collections are cleared up front, so both early returns leave the view empty rather
@@ -117,11 +106,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var unknownTrades = directionBuckets.TryGetValue("Unknown", out var ut) ? ut : new List<TradeRecord>();
         // Long and Short cards are always added, even when empty, so the layout stays fixed.
         // Unknown only shows up when some sides could not be classified.
-        AddDirectionCard("Long Side", longTrades);
-        AddDirectionCard("Short Side", shortTrades);
+        AddSymbolLabDirectionCard("Long Side", longTrades);
+        AddSymbolLabDirectionCard("Short Side", shortTrades);
         if (unknownTrades.Count > 0)
         {
-            AddDirectionCard("Unknown Side", unknownTrades);
+            AddSymbolLabDirectionCard("Unknown Side", unknownTrades);
         }
 
         var timeBuckets = symbolTrades

@@ -29,6 +29,20 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private const double AnalyticsBarMaxHalfWidth = 152;
 
     /// <summary>
+    /// The daily equity chart is 360 high with its zero line at 228 and bars up to 198 tall, so
+    /// the flow line uses the band from the bars' top (30) to as far below the zero line (327).
+    /// </summary>
+    private const double FlowLineViewportTopY = 30;
+    private const double FlowLineViewportBottomY = 327;
+    /// <summary>
+    /// Date labels under the zero line: their font size, their gap below it, and at most this many
+    /// labels across the chart.
+    /// </summary>
+    private const double ChartLabelTextFontSize = 11;
+    private const double ChartLabelPadding = 4;
+    private const int MaxChartDateLabelsThirdLevel = 36;
+
+    /// <summary>
     /// Lines are joined with CRLF, the line ending a WPF text box produces on Windows, so a fresh
     /// entry looks the same as one typed by the user.
     /// </summary>

@@ -201,8 +201,8 @@ public partial class MainWindow : Window
             && !EndDateFilter.HasValue;
 
         _nextClearDateFilterStep = isYearToDatePreset
-            ? ClearDateFilterStep.ResetToAllTimeYearToDate
-            : ClearDateFilterStep.ClearDateRange;
+            ? ClearDateFilterStep.FullyClear
+            : ClearDateFilterStep.YearStart;
     }
 
 
@@ -737,8 +737,8 @@ public partial class MainWindow : Window
             && _journalEditorDirty)
         {
             // The switch away from the Journal tab is refused while unsaved edits are pending and
-            // not resolved. Discard is not offered on this path.
-            if (!ResolvePendingJournalChanges(SelectedJournalTrade, "leaving the Journal tab", allowDiscard: false))
+            // not resolved: Yes saves, No discards them, Cancel stays on the Journal tab.
+            if (!ResolvePendingJournalChanges(SelectedJournalTrade, "leaving the Journal tab", refreshCollections: false))
             {
                 // Setting SelectedItem back raises SelectionChanged again. The suppress flag keeps
                 // that nested call from prompting a second time, and _lastMainTab stays on the
@@ -887,14 +887,14 @@ public partial class MainWindow : Window
             // again.
             _lastEmbeddedGestureLeftTick = long.MinValue;
             e.Handled = true;
-            TryOpenFullscreenFromGesture(openMiniPlayer: false, allowWhenWindowNotActive: false);
+            TryOpenFullscreenFromGesture(allMonitors: false, requireActiveWindow: false);
         }
     }
 
     private void MainVideoGestureHitArea_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
     {
-        // Right-button down is routed through the up handler, so the mini player opens on the
-        // press. The up event then opens it a second time unless the popup closes in between.
+        // Right-button down is routed through the up handler, so fullscreen over all monitors
+        // opens on the press; the gesture debounce drops the repeat from the up event.
         MainVideoGestureHitArea_MouseRightButtonUp(sender, e);
     }
 
@@ -906,7 +906,7 @@ public partial class MainWindow : Window
         }
 
         e.Handled = true;
-        TryOpenFullscreenFromGesture(openMiniPlayer: true, allowWhenWindowNotActive: false);
+        TryOpenFullscreenFromGesture(allMonitors: true, requireActiveWindow: false);
     }
 
     private void UpdateMainVideoGesturePopup()
