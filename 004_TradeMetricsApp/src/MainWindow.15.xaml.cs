@@ -557,18 +557,16 @@ public partial class MainWindow : Window
         SelectedTradeSort = "Date (Newest)";
         SelectedReasonFilter = string.IsNullOrWhiteSpace(reason) ? "All" : reason;
 
-        // When a date range is given, setting the date properties is relied on to refilter the
-        // trades, so ApplyTradeFilters runs only in the else branch. If only one of the two dates
-        // is given, the range is ignored and the current dates stay.
+        // If only one of the two dates is given, the range is ignored and the current dates stay.
+        // The date setters refilter only when a date changes, so the trades are filtered here in
+        // every case, with the drilldown filters just set.
         if (startDate.HasValue && endDate.HasValue)
         {
             StartDateFilter = startDate.Value.Date;
             EndDateFilter = endDate.Value.Date;
         }
-        else
-        {
-            ApplyTradeFilters();
-        }
+
+        ApplyTradeFilters();
 
         // The tab is switched before the anchor is selected, so the selected trade is the one
         // shown when Trade Review opens.
