@@ -22,7 +22,7 @@ internal sealed class LicenseStateStore
 
     public LicenseStateStore(string appId)
     {
-        _path = LicensingFiles.PathOf(LicensingFiles.SafeName(appId) + ".state.json");
+        _path = LicensingFiles.PathOf(SubscriptionKeyStore.MakeSafeFileName(appId) + ".state.json");
     }
 
     public LocalLicenseState LoadOrCreate(string deviceId, long unixNow)

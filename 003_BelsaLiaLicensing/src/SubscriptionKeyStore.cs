@@ -175,7 +175,7 @@ internal sealed class SubscriptionKeyStore
         return Encoding.UTF8.GetBytes(seed);
     }
 
-    private static string MakeSafeFileName(string raw)
+    internal static string MakeSafeFileName(string raw)
     {
         var invalid = Path.GetInvalidFileNameChars();
         return new string(raw.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray());
