@@ -26,7 +26,7 @@ public sealed class SegmentBuilder
                 {
                     var start = e.TimeOfDay;
                     // TimeSpan.Add is not wrapped at midnight, so an event near 23:59:50 yields an
-                    // End past 24:00.
+                    // exit time past 24:00.
                     var end = start.Add(TimeSpan.FromSeconds(defaultHoldSecondsIfNoExit));
 
                     return new CutSegment(
