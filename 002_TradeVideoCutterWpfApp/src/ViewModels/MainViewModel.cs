@@ -325,7 +325,7 @@ public sealed class MainViewModel : ObservableObject
 
         IReadOnlyList<CutSegment> suggested;
         // Paired trades are preferred. Without any, each executed event is segmented on its own,
-        // with cancelled and rejected rows filtered out first.
+        // with cancelled, rejected, expired and void rows filtered out first.
         if (_computed.TradePairs.Count > 0)
         {
             suggested = _computed.TradePairs
@@ -555,14 +555,16 @@ public sealed class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// This is a substring test, so "Cancelled", "PartialCancel" and "Rejected" all count as
-    /// non-executed.
+    /// This is a substring test over the parser's four words, so "Cancelled", "PartialCancel",
+    /// "Rejected", "Expired" and "Voided" all count as non-executed.
     /// </summary>
     private static bool IsNonExecutedStatus(string status)
     {
         if (string.IsNullOrWhiteSpace(status)) return false;
         return status.IndexOf("cancel", StringComparison.OrdinalIgnoreCase) >= 0
-            || status.IndexOf("reject", StringComparison.OrdinalIgnoreCase) >= 0;
+            || status.IndexOf("reject", StringComparison.OrdinalIgnoreCase) >= 0
+            || status.IndexOf("expired", StringComparison.OrdinalIgnoreCase) >= 0
+            || status.IndexOf("void", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
     private void Validate()

@@ -297,8 +297,10 @@ namespace TradeVideoCutter.Core.Services
             {
                 case XLDataType.DateTime:
                     // Dates and durations are written in invariant round-trip and constant formats
-                    // so they parse regardless of the cell's display format.
-                    value = cell.GetDateTime().ToString("O", CultureInfo.InvariantCulture);
+                    // so they parse regardless of the cell's display format; a date with no time
+                    // of day is written as the date alone, so the row's time column is read.
+                    DateTime dateTime = cell.GetDateTime();
+                    value = dateTime.ToString(dateTime.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "O", CultureInfo.InvariantCulture);
                     break;
                 case XLDataType.TimeSpan:
                     value = cell.GetTimeSpan().ToString("c", CultureInfo.InvariantCulture);
@@ -953,6 +955,9 @@ namespace TradeVideoCutter.Core.Services
                     {
                         timeToken = parsedTime.Value.ToString();
                     }
+
+                    // A cell that gave the date or time is not searched for the symbol ("AM").
+                    continue;
                 }
 
                 if (symbolToken == null)

@@ -503,7 +503,8 @@ public sealed class TradeMetricsCalculator
         static bool IsNonExecutedEvent(TradeEvent e)
         {
             // A fill counts as non-executed if any Extra key containing "status" has a value
-            // containing "cancel" or "reject". A row with no Extra always counts as executed.
+            // containing "cancel", "reject", "expired" or "void", as the parser counts them. A row
+            // with no Extra always counts as executed.
             if (e.Extra is null || e.Extra.Count == 0) return false;
             foreach (var kvp in e.Extra)
             {
@@ -534,7 +535,9 @@ public sealed class TradeMetricsCalculator
         {
             if (string.IsNullOrWhiteSpace(status)) return false;
             return status.IndexOf("cancel", StringComparison.OrdinalIgnoreCase) >= 0
-                || status.IndexOf("reject", StringComparison.OrdinalIgnoreCase) >= 0;
+                || status.IndexOf("reject", StringComparison.OrdinalIgnoreCase) >= 0
+                || status.IndexOf("expired", StringComparison.OrdinalIgnoreCase) >= 0
+                || status.IndexOf("void", StringComparison.OrdinalIgnoreCase) >= 0;
         }
     }
 

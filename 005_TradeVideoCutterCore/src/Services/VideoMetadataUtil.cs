@@ -328,12 +328,6 @@ public static partial class VideoMetadataUtil
     {
         value = value.Trim();
 
-        // Existing format support: 161800, 16:18:00.
-        if (TimeParsing.TryParseTimeToken(value, out time))
-        {
-            return true;
-        }
-
         // ffmpeg metadata can be "16-18-00.?????" for wall-clock stream start.
         var dashedMatch = DashedTimeRegex.Match(value);
         // The hour pattern allows up to 29, so the range is checked here; minutes and seconds are
@@ -396,6 +390,13 @@ public static partial class VideoMetadataUtil
                 out var parsedOffset))
         {
             time = parsedOffset.LocalDateTime.TimeOfDay;
+            return true;
+        }
+
+        // A time of day alone, or in longer text, is read last: on a value carrying a date it
+        // would take minutes and seconds for the hour ("...T10:15:30Z" as 15:30).
+        if (TimeParsing.TryParseTimeToken(value, out time))
+        {
             return true;
         }
 

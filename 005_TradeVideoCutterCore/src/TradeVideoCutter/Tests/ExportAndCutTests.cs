@@ -97,9 +97,9 @@ public sealed class ExportAndCutTests
         Assert.Equal(new TimeSpan(9, 31, 5), VideoNameUtil.TryExtractRecordingStartTimeFromFileName(@"2024-03-04 09-31-05.mkv"));
         Assert.Equal("03-04-2024 Monday", VideoNameUtil.BuildSessionFolderName(new DateTime(2024, 3, 4)));
 
-        string video = MakeVideo(TestEnvironment.NewTempFolder(), "capture.mp4", "-metadata", "creation_time=2024-03-04T14:31:05Z");
+        string video = MakeVideo(TestEnvironment.NewTempFolder(), "capture.mp4", "-metadata", "creation_time=2024-03-04T10:15:30Z");
         Assert.True(VideoMetadataUtil.TryExtractRecordingStartTimeFromMetadata(Ffprobe, video, out var start, out var tag));
-        Assert.Equal(new TimeSpan(14, 31, 5), start);
+        Assert.Equal(new TimeSpan(10, 15, 30), start);
         Assert.Equal("format.creation_time", tag);
     }
 }

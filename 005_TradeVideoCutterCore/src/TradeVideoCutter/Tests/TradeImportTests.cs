@@ -51,6 +51,22 @@ public sealed class TradeImportTests
         Assert.Equal(100, parsed.Events[0].Quantity);
     }
 
+    [Fact]
+    public void Headerless_am_pm_time_cell_is_not_taken_for_the_symbol()
+    {
+        Assert.Equal("AAPL", Assert.Single(new PasteParser().Parse("12/03/2024 9:31:05 AM,AAPL,B,100,189.50\n").Events).Symbol);
+    }
+
+    [Fact]
+    public void Expired_order_is_not_paired_into_a_trade()
+    {
+        var computed = Import(
+            "Time,Symbol,Side,Qty,Price,Status\n09:31:05,AAPL,B,100,189.50,Filled\n09:32:00,GE,B,10,150.00,Expired\n" +
+            "09:33:00,GE,S,10,151.00,Filled\n09:35:10,AAPL,S,100,190.25,Filled\n");
+
+        Assert.Equal("AAPL", Assert.Single(computed.TradePairs).Symbol);
+    }
+
     [Theory]
     [InlineData("Date/Time,Symbol,Side,Qty,Price\n03/04/2024 9:31:05 AM,AAPL,B,100,189.50\n", 9)]
     [InlineData("Date/Time,Symbol,Side,Qty,Price\n2024-03-04 14:31:05-0500,AAPL,B,100,189.50\n", 19)]
@@ -101,6 +117,41 @@ public sealed class TradeImportTests
         string xls = Path.Combine(dir, "trades.xls");
         File.WriteAllText(xls, "x");
         Assert.Throws<NotSupportedException>(() => new PasteParser().ParseFile(xls));
+    }
+
+    [Fact]
+    public void Xlsx_round_trips_with_date_cells_and_time_cells_keep_their_times()
+    {
+        string xlsx = Path.Combine(TestEnvironment.NewTempFolder(), "round-trips.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Trades");
+            string[] headers = { "Symbol", "Open Date", "Open Time", "Close Date", "Close Time", "Qty", "Entry Price", "Exit Price", "P&L", "Direction" };
+            for (int c = 0; c < headers.Length; c++) ws.Cell(1, c + 1).Value = headers[c];
+            object[][] rows =
+            {
+                new object[] { "AAPL", new TimeSpan(9, 31, 5), new TimeSpan(9, 35, 10), 100, 189.50, 190.25, 75.00, "Long" },
+                new object[] { "TSLA", new TimeSpan(9, 40, 0), new TimeSpan(9, 45, 30), 50, 250.00, 251.20, -60.00, "Short" },
+            };
+            for (int r = 0; r < rows.Length; r++)
+            {
+                var row = rows[r];
+                ws.Cell(r + 2, 1).Value = (string)row[0];
+                ws.Cell(r + 2, 2).Value = ws.Cell(r + 2, 4).Value = new DateTime(2024, 12, 3);
+                ws.Cell(r + 2, 3).Value = (TimeSpan)row[1];
+                ws.Cell(r + 2, 5).Value = (TimeSpan)row[2];
+                for (int c = 3; c < 7; c++) ws.Cell(r + 2, c + 3).Value = Convert.ToDouble(row[c]);
+                ws.Cell(r + 2, 10).Value = (string)row[7];
+            }
+            wb.SaveAs(xlsx);
+        }
+
+        var pairs = new TradeMetricsCalculator().Compute(new PasteParser().ParseFile(xlsx).Events).TradePairs;
+
+        Assert.Equal(new[] { "AAPL", "TSLA" }, pairs.Select(p => p.Symbol));
+        Assert.Equal(new[] { new TimeSpan(9, 31, 5), new TimeSpan(9, 40, 0) }, pairs.Select(p => p.EntryTime));
+        Assert.Equal(new[] { new TimeSpan(9, 35, 10), new TimeSpan(9, 45, 30) }, pairs.Select(p => p.ExitTime));
+        Assert.Equal(new decimal?[] { 75.00m, -60.00m }, pairs.Select(p => p.TotalPnl));
     }
 
     [Fact]
