@@ -43,8 +43,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             })
             .ToList();
         // The four tables sit in a 2×2 grid. Time and weekday tables start at row 5, in columns 1
-        // and 7. Entry price and setup tables start at row 24. The upper tables must stay under
-        // about 17 data rows, or they will overlap the lower pair.
+        // and 7. Entry price and setup tables start below the taller of the two (title, header,
+        // data and a blank row), never above row 24.
         WriteExportTable(sheet, 5, 1, "Performance by Time of Day",
             new[] { "Time Bucket", "Trades", "Net P&L", "Avg / Trade", "Avg P&L %", "Win %" },
             timeRows,
@@ -88,7 +88,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 g.Count() > 0 ? (decimal)g.Count(x => x.NetPnl > 0m) * 100m / g.Count() : 0m
             })
             .ToList();
-        WriteExportTable(sheet, 24, 1, "Performance by Entry Price",
+        var lowerStartRow = Math.Max(24, 5 + 2 + Math.Max(timeRows.Count, weekdayRows.Count) + 1);
+        WriteExportTable(sheet, lowerStartRow, 1, "Performance by Entry Price",
             new[] { "Bucket", "Trades", "Net P&L", "Avg / Trade", "Avg P&L %", "Win %" },
             entryPriceRows,
             currencyColumns: new[] { 3, 4 },
@@ -111,7 +112,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             .OrderByDescending(x => (decimal)x[2]!)
             .Take(20)
             .ToList();
-        WriteExportTable(sheet, 24, 7, "Performance by Setup Reason",
+        WriteExportTable(sheet, lowerStartRow, 7, "Performance by Setup Reason",
             new[] { "Reason", "Trades", "Net P&L", "Avg / Trade", "Avg P&L %", "Win %" },
             setupRows,
             currencyColumns: new[] { 3, 4 },

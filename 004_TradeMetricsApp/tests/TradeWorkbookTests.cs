@@ -114,6 +114,30 @@ public sealed class TradeWorkbookTests
     }
 
     [Fact]
+    public void Date_time_cells_keep_their_time_without_a_time_column_and_hold_texts_add_up()
+    {
+        var path = Path.Combine(TestEnvironment.NewFolder("datetime"), "journal.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Trades");
+            ws.Cell(1, 1).Value = "DateTime"; ws.Cell(1, 2).Value = "Symbol"; ws.Cell(1, 3).Value = "Side";
+            ws.Cell(1, 4).Value = "Qty"; ws.Cell(1, 5).Value = "P&L"; ws.Cell(1, 6).Value = "Hold Time";
+            ws.Cell(2, 1).Value = new DateTime(2026, 3, 10, 9, 41, 0); ws.Cell(2, 2).Value = "AAPL"; ws.Cell(2, 5).Value = 50; ws.Cell(2, 6).Value = "1 min 30 sec";
+            ws.Cell(3, 1).Value = "2026-03-10 13:05"; ws.Cell(3, 2).Value = "TSLA"; ws.Cell(3, 5).Value = -25; ws.Cell(3, 6).Value = "45 sec";
+            ws.Cell(4, 2).Value = "MSFT"; ws.Cell(4, 5).Value = 10; ws.Cell(4, 6).Value = "5 min";
+            wb.SaveAs(path);
+        }
+
+        var trades = new ExcelTradeParser().ParseFiles(new[] { path }).Trades.ToDictionary(t => t.Symbol);
+
+        Assert.Equal(new DateTime(2026, 3, 10, 9, 41, 0), trades["AAPL"].TradeDate);
+        Assert.Equal(new DateTime(2026, 3, 10, 13, 5, 0), trades["TSLA"].TradeDate);
+        Assert.Equal(new DateTime(2026, 3, 10), trades["MSFT"].TradeDate);
+        Assert.Equal(new TimeSpan?[] { TimeSpan.FromSeconds(90), TimeSpan.FromSeconds(45), TimeSpan.FromMinutes(5) },
+            new[] { "AAPL", "TSLA", "MSFT" }.Select(s => trades[s].HoldTime));
+    }
+
+    [Fact]
     public void Reasons_and_notes_go_to_the_journal_tab_or_beside_a_locked_workbook()
     {
         var folder = TestEnvironment.NewFolder("reasons");

@@ -129,9 +129,12 @@ public sealed class ExcelTradeParser
                 }
 
                 // Dates can be missing/inconsistent in some journals; do not drop trades due to date issues.
+                // The row's own date cell keeps its time of day; a carried-down date gives none.
+                DateTime? ownDateTime = null;
                 if (columns.TryGetValue(TradeColumn.TradeDate, out var dateCol) && TryParseTradeDate(worksheet.Cell(row, dateCol), out var rowDate))
                 {
                     currentDate = rowDate.Date;
+                    ownDateTime = rowDate;
                 }
 
                 // A row without a numeric P&L is not a trade; this also skips repeated header
@@ -164,12 +167,12 @@ public sealed class ExcelTradeParser
                     continue;
                 }
 
-                var tradeDateTime = currentDate.Value;
+                var tradeDateTime = ownDateTime ?? currentDate.Value;
                 if (columns.TryGetValue(TradeColumn.TradeTime, out var tradeTimeCol) &&
                     TryParseTimeOfDay(worksheet.Cell(row, tradeTimeCol), out var tradeTime))
                 {
                     // Any date-time in the trade date column is cut to midnight before the time
-                    // column is added, so the separate time column alone sets the time of day.
+                    // column is added, so a readable time cell alone sets the time of day.
                     tradeDateTime = tradeDateTime.Date + tradeTime;
                 }
 
@@ -672,26 +675,12 @@ public sealed class ExcelTradeParser
             return true;
         }
 
-        if (raw.Contains("min"))
+        // Each number counts in the unit after it, so "1 min 30 sec" is 90 seconds, "5 min" 300.
+        var parts = System.Text.RegularExpressions.Regex.Matches(raw, @"(\d+(?:\.\d+)?)\s*(min|sec)");
+        if (parts.Count > 0)
         {
-            // Only digits and dots are kept, so "1 min 30 sec" collapses to "130" and is read as
-            // 130 minutes; the "min" branch runs before "sec".
-            var digits = new string(raw.Where(ch => char.IsDigit(ch) || ch == '.').ToArray());
-            if (double.TryParse(digits, out var mins))
-            {
-                value = TimeSpan.FromMinutes(mins);
-                return true;
-            }
-        }
-
-        if (raw.Contains("sec"))
-        {
-            var digits = new string(raw.Where(ch => char.IsDigit(ch) || ch == '.').ToArray());
-            if (double.TryParse(digits, out var secs))
-            {
-                value = TimeSpan.FromSeconds(secs);
-                return true;
-            }
+            value = TimeSpan.FromSeconds(parts.Sum(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) * (m.Groups[2].Value == "min" ? 60 : 1)));
+            return true;
         }
 
         return false;
