@@ -88,6 +88,18 @@ public sealed class MpvPlaybackTests
     }
 
     [Fact]
+    public async Task A_file_mpv_cannot_play_is_not_reported_as_playing()
+    {
+        using var player = new MpvProcessService();
+        player.SetPreferredMpvPath(Mpv);
+        var notes = Path.Combine(Path.GetDirectoryName(Video.Value)!, "notes.mp4");
+        File.WriteAllText(notes, "Trade notes, not a video.\n");
+
+        Assert.False(await player.PlayAsync(notes, IntPtr.Zero));
+        Assert.False(player.IsRunning);
+    }
+
+    [Fact]
     public async Task Without_mpv_nothing_plays()
     {
         using var player = new MpvProcessService();

@@ -380,7 +380,8 @@ namespace TradeMetricsPlayer
                 _sparseMirrorWindows[i].RestoreDrawingSnapshot(_initialDrawingSessionSnapshot.Mirrors[i]);
             }
 
-            // Restored once: a later restart of playback (scope or efficiency toggle) keeps what is drawn now.
+            // Restored once: a later restart of playback (scope or efficiency toggle) clears the
+            // drawings first and restores none.
             _initialDrawingSessionSnapshot = null;
         }
 

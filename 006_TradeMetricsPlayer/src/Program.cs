@@ -39,9 +39,16 @@ internal static class Program
 
     private static bool TryForwardLaunch(string pipeName, string[] args)
     {
+        // A relative path is resolved here: the running player has its own working folder.
+        var launchPath = args.Length > 0 ? args[0] : string.Empty;
+        if (!string.IsNullOrWhiteSpace(launchPath) && !Uri.TryCreate(launchPath, UriKind.Absolute, out _))
+        {
+            launchPath = Path.GetFullPath(launchPath);
+        }
+
         var payload = LaunchPrefix + JsonSerializer.Serialize(new
         {
-            LaunchPath = args.Length > 0 ? args[0] : string.Empty,
+            LaunchPath = launchPath,
             RawArgs = string.Join("\t", args),
             CommandLine = Environment.CommandLine
         });
