@@ -125,24 +125,13 @@ public sealed class TradeImportTests
         string xlsx = Path.Combine(TestEnvironment.NewTempFolder(), "round-trips.xlsx");
         using (var wb = new XLWorkbook())
         {
-            var ws = wb.AddWorksheet("Trades");
-            string[] headers = { "Symbol", "Open Date", "Open Time", "Close Date", "Close Time", "Qty", "Entry Price", "Exit Price", "P&L", "Direction" };
-            for (int c = 0; c < headers.Length; c++) ws.Cell(1, c + 1).Value = headers[c];
-            object[][] rows =
+            var day = new DateTime(2024, 12, 3);
+            wb.AddWorksheet("Trades").Cell(1, 1).InsertData(new[]
             {
-                new object[] { "AAPL", new TimeSpan(9, 31, 5), new TimeSpan(9, 35, 10), 100, 189.50, 190.25, 75.00, "Long" },
-                new object[] { "TSLA", new TimeSpan(9, 40, 0), new TimeSpan(9, 45, 30), 50, 250.00, 251.20, -60.00, "Short" },
-            };
-            for (int r = 0; r < rows.Length; r++)
-            {
-                var row = rows[r];
-                ws.Cell(r + 2, 1).Value = (string)row[0];
-                ws.Cell(r + 2, 2).Value = ws.Cell(r + 2, 4).Value = new DateTime(2024, 12, 3);
-                ws.Cell(r + 2, 3).Value = (TimeSpan)row[1];
-                ws.Cell(r + 2, 5).Value = (TimeSpan)row[2];
-                for (int c = 3; c < 7; c++) ws.Cell(r + 2, c + 3).Value = Convert.ToDouble(row[c]);
-                ws.Cell(r + 2, 10).Value = (string)row[7];
-            }
+                new object[] { "Symbol", "Open Date", "Open Time", "Close Date", "Close Time", "Qty", "Entry Price", "Exit Price", "P&L", "Direction" },
+                new object[] { "AAPL", day, new TimeSpan(9, 31, 5), day, new TimeSpan(9, 35, 10), 100, 189.50, 190.25, 75.00, "Long" },
+                new object[] { "TSLA", day, new TimeSpan(9, 40, 0), day, new TimeSpan(9, 45, 30), 50, 250.00, 251.20, -60.00, "Short" },
+            });
             wb.SaveAs(xlsx);
         }
 
