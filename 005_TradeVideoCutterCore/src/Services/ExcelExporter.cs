@@ -12,7 +12,7 @@ public sealed partial class ExcelExporter
         IReadOnlyList<NonExecutedTradeRow>? nonExecutedTrades = null)
     {
         // One workbook with Trades, Summary, Daily Totals and Cuts sheets.
-        var wb = new XLWorkbook();
+        using var wb = new XLWorkbook();
         WriteTrades(wb, computed, nonExecutedTrades ?? Array.Empty<NonExecutedTradeRow>());
         WriteSummary(wb, computed);
         WriteDailyTotals(wb, computed);

@@ -24,8 +24,17 @@ public sealed class FfmpegRunner
         // Both streams are read asynchronously so neither pipe fills and stalls the process.
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        // The token cancels this wait. ExitCode is read only after the process has exited.
-        await process.WaitForExitAsync(ct);
+        // The token cancels this wait and kills the process, so nothing keeps writing output after
+        // the caller gave up. ExitCode is read only after the process has exited.
+        try
+        {
+            await process.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch { }
+            throw;
+        }
         return process.ExitCode;
     }
 }

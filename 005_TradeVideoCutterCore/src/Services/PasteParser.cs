@@ -459,6 +459,11 @@ namespace TradeVideoCutter.Core.Services
                 warnings.Add($"Detected {nonFilledRows} non-filled rows (Rejected/Canceled/Cancelled).");
             }
 
+            if (warnedDefaultTime)
+            {
+                warnings.Add($"Rows with a date but no time were placed at {DefaultTimeWhenMissing:hh\\:mm}.");
+            }
+
             return events;
         }
 
@@ -561,6 +566,11 @@ namespace TradeVideoCutter.Core.Services
             if (nonFilledRows > 0)
             {
                 warnings.Add($"Detected {nonFilledRows} non-filled rows (Rejected/Canceled/Cancelled).");
+            }
+
+            if (warnedDefaultTime)
+            {
+                warnings.Add($"Rows with a date but no time were placed at {DefaultTimeWhenMissing:hh\\:mm}.");
             }
 
             return events;
@@ -666,7 +676,9 @@ namespace TradeVideoCutter.Core.Services
 
         private static bool LooksLikeHeaderRow(IReadOnlyList<string> row)
         {
-            return row.Any(LooksLikeHeaderToken);
+            // A row holding a time of day is data, so a ticker that is also a header word ("COST",
+            // "DAY") does not make it a header.
+            return row.Any(LooksLikeHeaderToken) && !row.Any(cell => TimeParsing.TryParseTimeToken(cell, out _));
         }
 
         private static bool LooksLikeHeaderToken(string token)
@@ -691,7 +703,7 @@ namespace TradeVideoCutter.Core.Services
                 {
                     string knownNorm = Normalize(known);
                     // The substring test makes any header containing a known name count, e.g.
-                    // "Entry Time (ET)" counts; one matching cell marks the whole row as a header.
+                    // "Entry Time (ET)" counts; one matching cell marks a row without a time as a header.
                     if (normalized == knownNorm || normalized.Contains(knownNorm, StringComparison.OrdinalIgnoreCase))
                     {
                         return true;

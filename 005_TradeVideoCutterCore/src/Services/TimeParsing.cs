@@ -13,7 +13,7 @@ public static class TimeParsing
     };
 
     private static readonly Regex TimeTokenRegex =
-        new(@"\b(?<h>[0-2]?\d):(?<m>[0-5]\d)(:(?<s>[0-5]\d))?(\s*(?<ap>AM|PM))?\b",
+        new(@"\b(?<h>[01]?\d|2[0-3]):(?<m>[0-5]\d)(:(?<s>[0-5]\d))?(\s*(?<ap>AM|PM))?\b",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static bool TryParseTimeToken(string input, out TimeSpan time)
@@ -32,8 +32,7 @@ public static class TimeParsing
         var match = TimeTokenRegex.Match(input);
         if (match.Success)
         {
-            // The hour group allows values up to 29, which TimeSpan accepts as over a day instead
-            // of failing.
+            // The hour group allows 0 to 23 only, so "25:10" is no time of day.
             int h = int.Parse(match.Groups["h"].Value, CultureInfo.InvariantCulture);
             int m = int.Parse(match.Groups["m"].Value, CultureInfo.InvariantCulture);
             int s = match.Groups["s"].Success ? int.Parse(match.Groups["s"].Value, CultureInfo.InvariantCulture) : 0;

@@ -403,16 +403,11 @@ public sealed class TradeMetricsCalculator
                     price,
                     pnlPerShare,
                     pnl,
-                    qty,
+                    closedQty,
                     null));
                 symbolAccumPnl[sym] += pnl;
                 symbolAccumClosedQty[sym] += closedQty;
-                // Only short lots are checked here; a long lot still open for the symbol does not
-                // stop finalization on a cover.
-                if (shortLots[sym].Count == 0)
-                {
-                    FinalizeTrade(sym, ev.TimeOfDay);
-                }
+                CheckForTradeFinalization(ev.TimeOfDay);
             }
         }
 
@@ -465,7 +460,7 @@ public sealed class TradeMetricsCalculator
                 summaryRows.Sum(r => r.ClosedTrades),
                 summaryRows.Sum(r => r.ClosedQty),
                 summaryRows.Sum(r => r.TotalPnl),
-                AverageTime(summaryRows.Select(r => r.AvgTimeInTrade).Where(t => t != TimeSpan.Zero)));
+                AverageTime(tradePairs.Select(t => TimeBetween(t.EntryTime, t.ExitTime))));
             summaryRows.Add(total);
         }
 

@@ -132,10 +132,10 @@ public static partial class VideoMetadataUtil
                 return false;
             }
 
-            // Both pipes are drained before waiting so that a full stderr buffer cannot block
-            // ffprobe and turn a normal run into the 10 second timeout.
-            var output = process.StandardOutput.ReadToEnd();
-            _ = process.StandardError.ReadToEnd();
+            // Both pipes are drained in the background while the wait runs, so a full stderr buffer
+            // cannot block ffprobe and a stalled ffprobe still meets the 10 second timeout.
+            var outputTask = process.StandardOutput.ReadToEndAsync();
+            _ = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(10000))
             {
                 // Kill failures are ignored because the process may already have exited between
@@ -144,6 +144,7 @@ public static partial class VideoMetadataUtil
                 return false;
             }
 
+            var output = outputTask.Result;
             if (process.ExitCode != 0)
             {
                 return false;
@@ -252,14 +253,15 @@ public static partial class VideoMetadataUtil
                 return false;
             }
 
-            var output = process.StandardOutput.ReadToEnd();
-            _ = process.StandardError.ReadToEnd();
+            var outputTask = process.StandardOutput.ReadToEndAsync();
+            _ = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(10000))
             {
                 try { process.Kill(entireProcessTree: true); } catch { }
                 return false;
             }
 
+            var output = outputTask.Result;
             if (process.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
             {
                 return false;

@@ -91,6 +91,28 @@ public sealed class ExportAndCutTests
     }
 
     [Fact]
+    public async Task A_stalled_ffprobe_times_out_and_a_cancelled_ffmpeg_is_killed()
+    {
+        string dir = TestEnvironment.NewTempFolder();
+        string video = Path.Combine(dir, "session.mkv");
+        File.WriteAllText(video, "x");
+        string stalled = Path.Combine(dir, "ffprobe");
+        string late = Path.Combine(dir, "late.txt");
+        File.WriteAllText(stalled, $"#!/bin/sh\nsleep 2\necho late > '{late}'\nsleep 30\n");
+        File.SetUnixFileMode(stalled, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var watch = Stopwatch.StartNew();
+        Assert.False(VideoMetadataUtil.TryExtractDurationFromMetadata(stalled, video, out _));
+        Assert.InRange(watch.Elapsed.TotalSeconds, 9, 20);
+
+        File.Delete(late);
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new FfmpegRunner().RunAsync(stalled, "", _ => { }, cts.Token));
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        Assert.False(File.Exists(late));
+    }
+
+    [Fact]
     public void Recording_start_from_file_name_and_from_metadata()
     {
         Assert.Equal(new DateTime(2024, 3, 4), VideoNameUtil.TryExtractSessionDateFromFileName(@"2024-03-04 09-31-05.mkv"));

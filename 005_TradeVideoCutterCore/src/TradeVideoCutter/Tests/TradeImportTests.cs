@@ -49,6 +49,7 @@ public sealed class TradeImportTests
         Assert.Equal(new TimeSpan(9, 31, 5), parsed.Events[0].TimeOfDay);
         Assert.Equal(189.50m, parsed.Events[0].Price);
         Assert.Equal(100, parsed.Events[0].Quantity);
+        Assert.Equal(new[] { "COST", "COST" }, new PasteParser().Parse("09:31:05,COST,B,10,700.00\n09:35:10,COST,S,10,701.00\n").Events.Select(e => e.Symbol));
     }
 
     [Fact]
