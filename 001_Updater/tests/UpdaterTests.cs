@@ -153,6 +153,7 @@ public sealed class UpdaterRunTests
 
             Assert.True(run.Result.Success, run.Result.Message);
             Assert.Contains(run.Dialogs, d => d.Contains("Trade Recorder is installed and a newer version is available."));
+            Assert.DoesNotContain(run.Dialogs, d => d.Contains("The following files need to be updated:"));
             Assert.Equal("installer", File.ReadAllText(downloaded));
         }
         finally

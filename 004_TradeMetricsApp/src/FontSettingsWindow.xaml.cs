@@ -66,6 +66,7 @@ public partial class FontSettingsWindow : Window
         BoldCheckBox.IsChecked = current.Bold;
         AllCapsCheckBox.IsChecked = current.AllCaps;
         _suppressEvents = false;
+        SyncFromControls();
         ApplyPreview();
     }
 

@@ -54,6 +54,11 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Hold times count whole hours past a day, so an average hold of 26 hours shows as 26:00:00.
+    /// </summary>
+    private static string FormatHoldTime(TimeSpan hold) => $"{(int)hold.TotalHours:00}:{hold:mm\\:ss}";
+
+    /// <summary>
     /// Fullscreen gestures need a selected video whose file still exists on disk. A blank or stale
     /// path disables them.
     /// </summary>
@@ -203,10 +208,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        await TryPlaySelectedVideoAsync();
-        // The event is marked handled only after the play attempt, even if playback failed, so the
-        // double-click does not bubble further.
+        // The event is marked handled before the play attempt awaits, even if playback fails, so
+        // the double-click does not bubble further.
         e.Handled = true;
+        await TryPlaySelectedVideoAsync();
     }
 
     private void SymbolLabOpenTradeReview_Click(object sender, RoutedEventArgs e)

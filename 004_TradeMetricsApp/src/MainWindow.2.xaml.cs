@@ -47,9 +47,8 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         var breakeven = ordered.Count - wins.Count - losses.Count;
         var grossWin = wins.Sum(x=>x.NetPnl);
         var grossLossAbs = Math.Abs(losses.Sum(x=>x.NetPnl));
-        // With no losing trades the ratio stays at 0 rather than dividing by zero. The card then
-        // shows N/A, as it also does when there are no wins. For example, 300 won against 150 lost
-        // gives 2.00.
+        // With no losing trades the ratio stays at 0 rather than dividing by zero, and the card then
+        // shows N/A; losses with no wins show 0.00. For example, 300 won against 150 lost gives 2.00.
         var profitFactor = grossLossAbs > 0m ? grossWin / grossLossAbs : 0m;
         // The values are sorted ascending before they are passed to Median.
         var netValues = ordered.Select(x=>x.NetPnl).OrderBy(x=>x).ToList();
@@ -73,13 +72,13 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         var breakevenRate = ordered.Count>0?(decimal)breakeven*100m/ordered.Count:0m;
         AnalyticsMetricCards.Add(new AnalyticsMetricCard("Total Trades", $"{ordered.Count:N0}", $"{daily.Count:N0} distinct trade days"));
         AnalyticsMetricCards.Add(new AnalyticsMetricCard("Trade Accuracy", $"{winRate:N1}%", $"{wins.Count:N0} winners out of {ordered.Count:N0} trades"));
-        AnalyticsMetricCards.Add(new AnalyticsMetricCard("Profit Factor", profitFactor>0m?$"{profitFactor:N2}":"N/A", $"Gross wins {CurrencyDisplay.Format(grossWin,0)} / gross losses {CurrencyDisplay.Format(grossLossAbs,0)}"));
+        AnalyticsMetricCards.Add(new AnalyticsMetricCard("Profit Factor", grossLossAbs>0m?$"{profitFactor:N2}":"N/A", $"Gross wins {CurrencyDisplay.Format(grossWin,0)} / gross losses {CurrencyDisplay.Format(grossLossAbs,0)}"));
         AnalyticsMetricCards.Add(new AnalyticsMetricCard("Median Trade P&L", CurrencyDisplay.Format(median,2), $"Average trade {CurrencyDisplay.Format(ordered.Count>0?ordered.Average(x=>x.NetPnl):0m,2)}"));
         AnalyticsMetricCards.Add(new AnalyticsMetricCard("Best Day", CurrencyDisplay.Format(bestDay.Net,2), $"{bestDay.Date:yyyy-MM-dd} ({bestDay.Trades} trades)"));
         AnalyticsMetricCards.Add(new AnalyticsMetricCard("Worst Day", CurrencyDisplay.Format(worstDay.Net,2), $"{worstDay.Date:yyyy-MM-dd} ({worstDay.Trades} trades)"));
         AnalyticsMetricCards.Add(new AnalyticsMetricCard("Avg Trades / Day", $"{avgTradesPerDay:N2}", $"Win streak {maxWinStreak} | Loss streak {maxLossStreak}"));
         AnalyticsMetricCards.Add(new AnalyticsMetricCard("Max Drawdown", CurrencyDisplay.Format(maxDrawdown,2), "Based on cumulative daily net"));
-        AnalyticsMetricCards.Add(new AnalyticsMetricCard("Avg Hold Time", holdMinutes.Count>0?TimeSpan.FromMinutes(holdMinutes.Average()).ToString(@"hh\:mm\:ss"):"N/A", "Across trades with hold-time data"));
+        AnalyticsMetricCards.Add(new AnalyticsMetricCard("Avg Hold Time", holdMinutes.Count>0?FormatHoldTime(TimeSpan.FromMinutes(holdMinutes.Average())):"N/A", "Across trades with hold-time data"));
         AnalyticsMetricCards.Add(new AnalyticsMetricCard("Setup Tag Coverage", $"{setupCoverage:N0}", $"{(ordered.Count>0?(decimal)setupCoverage*100m/ordered.Count:0m):N1}% of total"));
         // avgLossAbs is negated so that the average loss is displayed as a negative amount.
         AnalyticsMetricCards.Add(new AnalyticsMetricCard("Expectancy / Trade", CurrencyDisplay.Format(expectancy,2), $"Average win {CurrencyDisplay.Format(avgWin,2)} | Average loss {CurrencyDisplay.Format(-avgLossAbs,2)}"));

@@ -45,7 +45,7 @@ namespace TradeMetricsApp
                         ProfitFactor = grossLossAbs > 0 ? grossWin / grossLossAbs : 0m,
                         BestTrade = list.Max(x => x.NetPnl),
                         WorstTrade = list.Min(x => x.NetPnl),
-                        AvgHold = holds.Count > 0 ? TimeSpan.FromSeconds(holds.Average()).ToString(@"hh\:mm\:ss") : "N/A",
+                        AvgHold = holds.Count > 0 ? FormatHoldTime(TimeSpan.FromSeconds(holds.Average())) : "N/A",
                         TradeRows = list.OrderBy(x => x.TradeDate).ToList()
                     };
                 })

@@ -83,7 +83,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SymbolLabMetricCards.Add(new SymbolLabMetricCard("Symbol", symbol, $"{symbolTrades.Count:N0} trades"));
         SymbolLabMetricCards.Add(new SymbolLabMetricCard("Net P&L", Services.CurrencyDisplay.Format(symbolNet, 2), $"{netSharePct:N1}% of total net"));
         SymbolLabMetricCards.Add(new SymbolLabMetricCard("Win Rate", $"{((symbolTrades.Count > 0 ? ((decimal)wins.Count * 100m / symbolTrades.Count) : 0m)):N1}%", $"{wins.Count:N0} wins / {losses.Count:N0} losses"));
-        SymbolLabMetricCards.Add(new SymbolLabMetricCard("Avg P&L / Trade", Services.CurrencyDisplay.Format(symbolTrades.Count > 0 ? (symbolNet / symbolTrades.Count) : 0m, 2), "Profit factor " + (profitFactor > 0 ? profitFactor.ToString("N2") : "N/A")));
+        SymbolLabMetricCards.Add(new SymbolLabMetricCard("Avg P&L / Trade", Services.CurrencyDisplay.Format(symbolTrades.Count > 0 ? (symbolNet / symbolTrades.Count) : 0m, 2), "Profit factor " + (totalAbsLoss > 0 ? profitFactor.ToString("N2") : "N/A")));
         
         // Avg P&L % calculation
         var avgPnlPercent = CalculateAveragePnlPercent(symbolTrades);
@@ -94,9 +94,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SymbolLabMetricCards.Add(new SymbolLabMetricCard("Best / Worst", CurrencyDisplay.Format(symbolTrades.Max(t => t.NetPnl), 2) + " / " + CurrencyDisplay.Format(symbolTrades.Min(t => t.NetPnl), 2), "Median " + CurrencyDisplay.Format(Median(symbolTrades.Select(t => t.NetPnl).OrderBy(x => x).ToList()), 2)));
         SymbolLabMetricCards.Add(new SymbolLabMetricCard("Distinct Days", $"{distinctDays:N0}", "Avg daily net " + CurrencyDisplay.Format(avgDailyNet, 2)));
         SymbolLabMetricCards.Add(new SymbolLabMetricCard("Share of Activity", $"{tradeSharePct:N1}%", "Of all currently filtered trades"));
-        // The "hh:mm:ss" format drops the days component, so an average hold of 25 hours displays
-        // as 01:00:00.
-        SymbolLabMetricCards.Add(new SymbolLabMetricCard("Avg Hold", holdTimes.Count > 0 ? TimeSpan.FromSeconds(holdTimes.Average()).ToString("hh\\:mm\\:ss") : "N/A", "Across trades with hold-time data"));
+        SymbolLabMetricCards.Add(new SymbolLabMetricCard("Avg Hold", holdTimes.Count > 0 ? FormatHoldTime(TimeSpan.FromSeconds(holdTimes.Average())) : "N/A", "Across trades with hold-time data"));
 
         // Keyed on the first element of the normalized tuple with a case-insensitive comparer, so
         // the lookups below match "Long", "Short" and "Unknown" regardless of case.

@@ -370,8 +370,6 @@ public partial class QuickDateFilterWindow : Window, INotifyPropertyChanged
 
     private static List<WeekChoice> BuildWeeks(IReadOnlyCollection<DateTime> dates)
     {
-        var calendar = CultureInfo.InvariantCulture.Calendar;
-
         var weeks = dates
             .Select(date =>
             {
@@ -382,7 +380,7 @@ public partial class QuickDateFilterWindow : Window, INotifyPropertyChanged
                 // The ISO-style rule applied to the Monday gives a number that can disagree with
                 // the reference year. For the week starting 2018-12-31 this yields 1, so 2018
                 // shows a "W01" entry.
-                var weekNumber = calendar.GetWeekOfYear(start, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+                var weekNumber = ISOWeek.GetWeekOfYear(start);
                 return new WeekChoice(start.Year, weekNumber, start);
             })
             .DistinctBy(x => x.WeekStart)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using ClosedXML.Excel;
 using TradeMetricsApp.Models;
 using TradeMetricsApp.Services;
@@ -171,5 +172,56 @@ public sealed class TradeWorkbookTests
         Assert.Equal("Sidecar file", lockedSave.StorageTarget);
         Assert.True(File.Exists(path + ".trade-metrics-reasons.json"));
         Assert.Equal("Fade", new ExcelTradeParser().ParseFiles(new[] { path }).Trades.Single(t => t.Symbol == "TSLA").EntryReason);
+
+        // A later save wins wherever it lands: clearing through the tab drops the sidecar copy, and
+        // a save beside the locked workbook overrides the tab.
+        Assert.Equal("Workbook tab", reasons.SaveReason(tsla, "").StorageTarget);
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            reasons.SaveReason(trade, "Retest");
+            reasons.SaveNote(trade, "Sized up");
+        }
+        var latest = new ExcelTradeParser().ParseFiles(new[] { path }).Trades.ToDictionary(t => t.Symbol);
+        Assert.Equal("", latest["TSLA"].EntryReason);
+        Assert.Equal("Retest", latest["AAPL"].EntryReason);
+        Assert.Equal("Sized up", latest["AAPL"].EntryNotePreview);
+    }
+
+    [Fact]
+    public void Text_amounts_keep_their_decimals_under_a_decimal_comma_culture()
+    {
+        var path = WriteJournalWorkbook(TestEnvironment.NewFolder("comma"));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(-25m, new ExcelTradeParser().ParseFiles(new[] { path }).Trades.Single(t => t.Symbol == "TSLA").NetPnl);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void Split_legs_without_quantities_average_their_prices()
+    {
+        var path = Path.Combine(TestEnvironment.NewFolder("legs"), "Trades 04-08-2026 Wednesday.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            wb.AddWorksheet("Trades").Cell(1, 1).InsertData(new[]
+            {
+                new object[] { "Date", "Time", "Time In Trade", "Symbol", "Side", "Price", "P&L/Share", "Total P&L", "Qty" },
+                new object[] { 1, "09:31:00", "00:01:00", "AAPL", "S", 10.50, 0.50, 25, "" },
+                new object[] { 1, "09:35:00", "00:02:00", "AAPL", "S", 11.50, 0.50, 25, "" },
+            });
+            wb.SaveAs(path);
+        }
+
+        var trade = Assert.Single(new ExcelTradeParser().ParseFiles(new[] { path }).Trades);
+
+        Assert.Equal(50m, trade.NetPnl);
+        Assert.Equal(10.50m, trade.EntryPrice);
+        Assert.Equal(11.00m, trade.ExitPrice);
     }
 }

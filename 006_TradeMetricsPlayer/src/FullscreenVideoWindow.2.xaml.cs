@@ -396,14 +396,10 @@ public partial class FullscreenVideoWindow : Window
             return false;
         }
 
-        Rect targetBounds = _drawingToolbarTargetBounds
-            ?? new Rect(Left, Top, Math.Max(1, ActualWidth), Math.Max(1, ActualHeight));
-
-        // Offsets are absolute, so subtracting the target bound's Left and Top gives a position
-        // comparable to the window-relative point only when the target bounds start at the window
-        // origin.
-        double left = DrawingToolbarPopup.HorizontalOffset - targetBounds.Left;
-        double top = DrawingToolbarPopup.VerticalOffset - targetBounds.Top;
+        // Offsets are absolute screen DIP; subtracting the window origin turns them into the
+        // window-relative coordinates of the mouse point, on whichever monitor the toolbar sits.
+        double left = DrawingToolbarPopup.HorizontalOffset - Left;
+        double top = DrawingToolbarPopup.VerticalOffset - Top;
         return point.X >= left && point.X <= left + width
             && point.Y >= top && point.Y <= top + height;
     }

@@ -347,7 +347,7 @@ namespace TradeMetricsPlayer
                     canvasWidth,
                     canvasHeight,
                     DisplayCount: displayRects.Count,
-                    UsedAspectRatio: canvasWidth / (double)canvasHeight,
+                    UsedAspectRatio: union.Width / (double)union.Height,
                     Compact: compact,
                     EmptyCount: Math.Max(0, emptyCount),
                     Displays: displayRects);

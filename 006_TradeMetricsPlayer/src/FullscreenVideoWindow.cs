@@ -93,8 +93,9 @@ public partial class FullscreenVideoWindow : Window
                 window.BottomEdgeHoverRequested += MirrorWindow_BottomEdgeHoverRequested;
                 if (!await window.ShowAndStartAsync(startSeconds, startPaused, speed))
                 {
-                    // ExitRequested is kept subscribed here; CloseSparseMirrorWindows only unhooks
-                    // windows already added to the list, and this one never was.
+                    // CloseSparseMirrorWindows only unhooks windows already added to the list, and
+                    // this one never was, so closing it must not reach the exit handler.
+                    window.ExitRequested -= MirrorWindow_ExitRequested;
                     window.DrawingCreated -= MirrorWindow_DrawingCreated;
                     window.TopEdgeHoverRequested -= MirrorWindow_TopEdgeHoverRequested;
                     window.BottomEdgeHoverRequested -= MirrorWindow_BottomEdgeHoverRequested;

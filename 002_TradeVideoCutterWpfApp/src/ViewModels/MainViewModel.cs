@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using TradeVideoCutter.Core.Models;
@@ -368,7 +369,7 @@ public sealed class MainViewModel : ObservableObject
                 ExitTimeText = s.ExitTime.ToString(),
                 PreSeconds = s.PreSeconds,
                 PostSeconds = s.PostSeconds,
-                TotalPnlText = s.TotalPnl?.ToString("0.00") ?? "",
+                TotalPnlText = s.TotalPnl?.ToString("0.00", CultureInfo.InvariantCulture) ?? "",
                 ResultTag = s.ResultTag,
                 Notes = s.Notes
             });
@@ -462,9 +463,10 @@ public sealed class MainViewModel : ObservableObject
             if (!TimeParsing.TryParseTimeToken(row.ExitTimeText, out var exit)) continue;
 
             decimal? pnl = null;
-            // "$" and "," are removed before parsing, so "$1,234.50" becomes 1234.50. Anything
-            // else that fails to parse leaves the PnL null.
-            if (decimal.TryParse((row.TotalPnlText ?? "").Replace("$", "").Replace(",", ""), out var p))
+            // The grid writes P&L invariant, and "$" and "," are removed before the invariant parse,
+            // so "$1,234.50" becomes 1234.50 under any culture. Anything else that fails to parse
+            // leaves the PnL null.
+            if (decimal.TryParse((row.TotalPnlText ?? "").Replace("$", "").Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var p))
                 pnl = p;
 
             list.Add(new CutSegment(

@@ -529,12 +529,14 @@ public sealed class ExcelTradeParser
 
     private static bool TryParseDecimal(IXLCell cell, out decimal value)
     {
-        if (cell.TryGetValue<decimal>(out value))
+        // Only number cells take the numeric branches: ClosedXML would read text in the machine's
+        // culture, where "25.00" is 2500 under de-DE; the text branch below handles text.
+        if (cell.DataType == XLDataType.Number && cell.TryGetValue<decimal>(out value))
         {
             return true;
         }
 
-        if (cell.TryGetValue<double>(out var number))
+        if (cell.DataType == XLDataType.Number && cell.TryGetValue<double>(out var number))
         {
             value = Convert.ToDecimal(number);
             return true;
@@ -551,13 +553,12 @@ public sealed class ExcelTradeParser
         // stripped.
         var negativeByParenthesis = raw.StartsWith('(') && raw.EndsWith(')');
         raw = raw.Replace("$", string.Empty)
-                 .Replace(",", string.Empty)
                  .Replace("%", string.Empty)
                  .Replace("(", string.Empty)
                  .Replace(")", string.Empty)
                  .Trim();
 
-        if (decimal.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out value) ||
+        if (decimal.TryParse(raw, NumberStyles.Any, TextNumberCulture(raw), out value) ||
             decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
         {
             if (negativeByParenthesis)
@@ -570,6 +571,14 @@ public sealed class ExcelTradeParser
 
         return false;
     }
+
+    /// <summary>
+    /// Text holding this machine's decimal separator is read in its culture first, e.g. "12,50"
+    /// under de-DE; other text is read invariant, where "," groups thousands, e.g. "1,234" or
+    /// "25.00".
+    /// </summary>
+    private static CultureInfo TextNumberCulture(string raw)
+        => raw.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ? CultureInfo.CurrentCulture : CultureInfo.InvariantCulture;
 
     private static bool TryParsePercentage(IXLCell cell, out decimal value)
     {
@@ -601,12 +610,11 @@ public sealed class ExcelTradeParser
 
         var negativeByParenthesis = raw.StartsWith('(') && raw.EndsWith(')');
         raw = raw.Replace("%", string.Empty)
-                 .Replace(",", string.Empty)
                  .Replace("(", string.Empty)
                  .Replace(")", string.Empty)
                  .Trim();
 
-        if (decimal.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out value) ||
+        if (decimal.TryParse(raw, NumberStyles.Any, TextNumberCulture(raw), out value) ||
             decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
         {
             if (negativeByParenthesis)
@@ -785,7 +793,7 @@ public sealed class ExcelTradeParser
         // Quantities are summed as absolute values, so buy and sell legs of 100 and -100 give 200.
         var totalQty = ordered.Sum(x => Math.Abs(x.Trade.Quantity));
 
-        decimal? WeightedAverage(IReadOnlyList<ParsedTradeRow> list, Func<TradeRecord, decimal?> selector, int fallbackWeight)
+        decimal? WeightedAverage(IReadOnlyList<ParsedTradeRow> list, Func<TradeRecord, decimal?> selector)
         {
             var values = list
                 .Select(x => new { Value = selector(x.Trade), Weight = Math.Abs(x.Trade.Quantity) })
@@ -800,23 +808,23 @@ public sealed class ExcelTradeParser
             var weightSum = values.Sum(x => x.Weight);
             if (weightSum <= 0)
             {
-                // When every leg has zero quantity, the plain sum of values is divided by totalQty
-                // or the value count, e.g. entries 10 and 12 with no quantity average to 11.
-                weightSum = fallbackWeight > 0 ? fallbackWeight : values.Count;
+                // When every leg with a value has zero quantity, the values count alike, e.g.
+                // entries 10 and 12 with no quantity average to 11.
+                return values.Average(x => x.Value!.Value);
             }
 
             return values.Sum(x => x.Value!.Value * x.Weight) / weightSum;
         }
 
-        var avgEntry = WeightedAverage(ordered, x => x.EntryPrice, totalQty);
-        var avgExit = WeightedAverage(ordered, x => x.ExitPrice, totalQty);
+        var avgEntry = WeightedAverage(ordered, x => x.EntryPrice);
+        var avgExit = WeightedAverage(ordered, x => x.ExitPrice);
         var totalNet = ordered.Sum(x => x.Trade.NetPnl);
         // Merged percent is total P&L over the capital at average entry, e.g. 50 / (10.00 × 200) =
         // 0.025. With no usable entry it falls back to a quantity-weighted average of the legs'
         // percents.
         var pnlPercent = avgEntry is not null && avgEntry.Value > 0 && totalQty > 0
             ? totalNet / (avgEntry.Value * totalQty)
-            : WeightedAverage(ordered, x => x.PnlPercent, totalQty);
+            : WeightedAverage(ordered, x => x.PnlPercent);
         // The longest leg hold is used, not the sum. A zero result is stored as null, which means
         // a real zero hold also becomes null.
         var maxHold = ordered.Select(x => x.Trade.HoldTime).Where(x => x.HasValue).Select(x => x!.Value).DefaultIfEmpty(TimeSpan.Zero).Max();

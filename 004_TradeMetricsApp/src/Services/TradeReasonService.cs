@@ -41,9 +41,10 @@ public sealed class TradeReasonService
     }
 
     /// <summary>
-    /// Sources are read cache, then sidecar, then workbook tab. Each writes into the same map, so
-    /// for a key found in several places the workbook tab's value is kept. Returns an empty map
-    /// when nothing is found.
+    /// Sources are read workbook tab, then sidecar, then cache. Each writes into the same map, so
+    /// for a key found in several places the last fallback's value is kept: a save reaches a
+    /// fallback only when the stores before it failed, and clears the stores after it. Returns an
+    /// empty map when nothing is found.
     /// </summary>
     public Dictionary<string, string> LoadReasonMap(string workbookPath, List<string>? warnings = null)
     {
@@ -51,9 +52,9 @@ public sealed class TradeReasonService
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Each loader catches its own exceptions and adds a warning, so one unreadable source does
         // not stop the others from loading.
-        LoadFromLocalCache(workbookPath, map, warnings);
-        LoadFromSidecar(workbookPath, map, warnings);
         LoadFromWorkbookSheet(workbookPath, map, warnings);
+        LoadFromSidecar(workbookPath, map, warnings);
+        LoadFromLocalCache(workbookPath, map, warnings);
         return map;
     }
 
@@ -64,9 +65,9 @@ public sealed class TradeReasonService
     public Dictionary<string, string> LoadNoteMap(string workbookPath, List<string>? warnings = null)
     {
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        LoadNotesFromLocalCache(workbookPath, map, warnings);
-        LoadNotesFromSidecar(workbookPath, map, warnings);
         LoadNotesFromWorkbookSheet(workbookPath, map, warnings);
+        LoadNotesFromSidecar(workbookPath, map, warnings);
+        LoadNotesFromLocalCache(workbookPath, map, warnings);
         return map;
     }
 
@@ -88,7 +89,7 @@ public sealed class TradeReasonService
     /// <summary>
     /// The reason is trimmed first, so a reason of only whitespace clears any stored reason instead
     /// of saving blanks. The first store that succeeds ends the attempt, so a reason is written to
-    /// one place only.
+    /// one place only, and the stores after it that exist drop their older copy.
     /// </summary>
     public SaveReasonResult SaveReason(TradeRecord trade, string reason)
     {
@@ -106,11 +107,14 @@ public sealed class TradeReasonService
 
         if (TrySaveToWorkbookSheet(workbookPath, sheetName, rowNumber, trimmedReason, out var workbookError))
         {
+            if (File.Exists(GetSidecarPath(workbookPath))) TrySaveToSidecar(workbookPath, sheetName, rowNumber, string.Empty, out _);
+            if (File.Exists(_localCachePath)) TrySaveToLocalCache(workbookPath, sheetName, rowNumber, string.Empty, out _);
             return new SaveReasonResult(true, "Workbook tab", "Saved to workbook tab.");
         }
 
         if (TrySaveToSidecar(workbookPath, sheetName, rowNumber, trimmedReason, out var sidecarError))
         {
+            if (File.Exists(_localCachePath)) TrySaveToLocalCache(workbookPath, sheetName, rowNumber, string.Empty, out _);
             // On a fallback save the workbook error is added to the message, so the user sees why
             // the tab was not used.
             var workbookPart = string.IsNullOrWhiteSpace(workbookError) ? string.Empty : " Workbook write failed: " + workbookError;
@@ -148,11 +152,14 @@ public sealed class TradeReasonService
 
         if (TrySaveNoteToWorkbookSheet(workbookPath, sheetName, rowNumber, trimmedNote, out var workbookError))
         {
+            if (File.Exists(GetSidecarPath(workbookPath))) TrySaveNoteToSidecar(workbookPath, sheetName, rowNumber, string.Empty, out _);
+            if (File.Exists(_localCachePath)) TrySaveNoteToLocalCache(workbookPath, sheetName, rowNumber, string.Empty, out _);
             return new SaveReasonResult(true, "Workbook tab", "Saved journal entry to workbook tab.");
         }
 
         if (TrySaveNoteToSidecar(workbookPath, sheetName, rowNumber, trimmedNote, out var sidecarError))
         {
+            if (File.Exists(_localCachePath)) TrySaveNoteToLocalCache(workbookPath, sheetName, rowNumber, string.Empty, out _);
             var workbookPart = string.IsNullOrWhiteSpace(workbookError) ? string.Empty : " Workbook write failed: " + workbookError;
             return new SaveReasonResult(true, "Sidecar file", "Saved journal entry to sidecar file." + workbookPart);
         }

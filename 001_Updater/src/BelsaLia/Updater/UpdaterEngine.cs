@@ -96,14 +96,15 @@ internal sealed class UpdaterEngine
             return UpdaterRunResult.Ok(string.Empty);
         }
 
+        // With only the Trade Recorder offer there are no files to confirm and no apps to close.
         var confirmMessage = BuildConfirmationMessage(plans);
-        var confirmation = UpdaterDialogs.ShowQuestion(confirmMessage, "BelsaLia Updater");
+        var confirmation = plans.Count > 0 ? UpdaterDialogs.ShowQuestion(confirmMessage, "BelsaLia Updater") : WinForms.DialogResult.Yes;
         if (confirmation != WinForms.DialogResult.Yes)
         {
             return UpdaterRunResult.Ok(string.Empty);
         }
 
-        var runningApps = CaptureRunningSuiteApps();
+        var runningApps = plans.Count > 0 ? CaptureRunningSuiteApps() : new List<RunningSuiteApp>();
         if (runningApps.Count > 0)
         {
             var closeAppsPrompt = UpdaterDialogs.ShowQuestion(
@@ -611,7 +612,8 @@ internal sealed class UpdaterEngine
             "  goto waitloop",
             ")",
             $"xcopy /E /Y /I {Quote(stageRoot + "\\*")} {Quote(installRoot + "\\")} >NUL",
-            "start \"\" " + Quote(updaterExePath) + " " + relaunchArgs,
+            // A batch file expands %...% even inside quotes, so each % of the command is doubled.
+            ("start \"\" " + Quote(updaterExePath) + " " + relaunchArgs).Replace("%", "%%"),
             "rmdir /S /Q " + Quote(stageRoot),
             "del \"%~f0\"",
             "endlocal"
@@ -728,7 +730,7 @@ internal sealed class UpdaterEngine
         };
 
         var syncing = false;
-        void SyncCheckboxes()
+        void SyncCheckboxes(WinForms.CheckBox changed)
         {
             if (syncing)
             {
@@ -738,7 +740,8 @@ internal sealed class UpdaterEngine
             try
             {
                 syncing = true;
-                if (noCheckbox.Checked)
+                // Only ticking No clears the download choices; ticking one of them clears No.
+                if (changed == noCheckbox && noCheckbox.Checked)
                 {
                     desktopCheckbox.Checked = false;
                     downloadsCheckbox.Checked = false;
@@ -757,9 +760,9 @@ internal sealed class UpdaterEngine
             }
         }
 
-        desktopCheckbox.CheckedChanged += (_, _) => SyncCheckboxes();
-        downloadsCheckbox.CheckedChanged += (_, _) => SyncCheckboxes();
-        noCheckbox.CheckedChanged += (_, _) => SyncCheckboxes();
+        desktopCheckbox.CheckedChanged += (_, _) => SyncCheckboxes(desktopCheckbox);
+        downloadsCheckbox.CheckedChanged += (_, _) => SyncCheckboxes(downloadsCheckbox);
+        noCheckbox.CheckedChanged += (_, _) => SyncCheckboxes(noCheckbox);
 
         form.Controls.Add(label);
         form.Controls.Add(desktopCheckbox);
