@@ -94,7 +94,7 @@ public partial class FullscreenVideoWindow : Window
                 if (!await window.ShowAndStartAsync(startSeconds, startPaused, speed))
                 {
                     // CloseSparseMirrorWindows only unhooks windows already added to the list, and
-                    // this one never was, so closing it must not reach the exit handler.
+                    // this one never was, so all its handlers are removed here.
                     window.ExitRequested -= MirrorWindow_ExitRequested;
                     window.DrawingCreated -= MirrorWindow_DrawingCreated;
                     window.TopEdgeHoverRequested -= MirrorWindow_TopEdgeHoverRequested;
