@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Text.Json.Serialization;
 using BelsaLia.Updates;
 
 namespace BelsaLia.Updater;
@@ -58,22 +58,22 @@ internal static class Program
 /// </summary>
 internal sealed class TradeRecorderInstallerManifest
 {
-    [System.Text.Json.Serialization.JsonPropertyName("appId")]
+    [JsonPropertyName("appId")]
     public string AppId { get; set; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("displayName")]
+    [JsonPropertyName("displayName")]
     public string DisplayName { get; set; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("version")]
+    [JsonPropertyName("version")]
     public string Version { get; set; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("detectExecutablePath")]
+    [JsonPropertyName("detectExecutablePath")]
     public string DetectExecutablePath { get; set; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("installerUrl")]
+    [JsonPropertyName("installerUrl")]
     public string InstallerUrl { get; set; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("installerFileName")]
+    [JsonPropertyName("installerFileName")]
     public string InstallerFileName { get; set; } = string.Empty;
 }
 

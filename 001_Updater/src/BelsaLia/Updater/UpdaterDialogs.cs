@@ -97,12 +97,12 @@ internal static class UpdaterDialogs
 
         var iconImage = new PictureBox
         {
-            Left = 22,
+            Left = outerPadding,
             Top = 24,
             Width = 32,
             Height = 32,
             SizeMode = PictureBoxSizeMode.CenterImage,
-            Image = GetSystemBitmap(messageBoxIcon)?.ToBitmap()
+            Image = GetSystemIcon(messageBoxIcon)?.ToBitmap()
         };
 
         var textBox = new TextBox
@@ -198,7 +198,7 @@ internal static class UpdaterDialogs
         return null;
     }
 
-    private static Icon GetSystemBitmap(MessageBoxIcon icon)
+    private static Icon GetSystemIcon(MessageBoxIcon icon)
     {
         return icon switch
         {

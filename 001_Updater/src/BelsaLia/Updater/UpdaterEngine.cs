@@ -120,7 +120,6 @@ internal sealed class UpdaterEngine
         }
 
         await CloseRunningAppsAsync(runningApps, cancellationToken).ConfigureAwait(false);
-        var appliedSuiteUpdate = false;
 
         var updateResult = await ApplyPlansAsync(plans, cancellationToken).ConfigureAwait(false);
         if (!updateResult.Success)
@@ -128,7 +127,7 @@ internal sealed class UpdaterEngine
             return updateResult;
         }
 
-        appliedSuiteUpdate = plans.Any(x =>
+        var appliedSuiteUpdate = plans.Any(x =>
             !string.Equals(x.Package.AppId, UpdaterAppId, StringComparison.OrdinalIgnoreCase));
 
         CleanupLegacyFiles();
