@@ -40,15 +40,15 @@ namespace TradeVideoCutter.WpfApp
                 return;
             }
 
-            var urls = e.Data.GetData(DataFormats.FileDrop) as string[];
-            if (urls == null || urls.Length == 0)
+            var files = e.Data.GetData(DataFormats.FileDrop) as string[];
+            if (files == null || files.Length == 0)
             {
                 e.Effects = DragDropEffects.None;
                 return;
             }
 
             // Only the first dropped file is considered; any others are ignored.
-            var path = urls.FirstOrDefault();
+            var path = files.FirstOrDefault();
             if (path == null || !File.Exists(path))
             {
                 e.Effects = DragDropEffects.None;
@@ -82,10 +82,10 @@ namespace TradeVideoCutter.WpfApp
             {
                 if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
 
-                var urls = e.Data.GetData(DataFormats.FileDrop) as string[];
-                if (urls == null || urls.Length == 0) return;
+                var files = e.Data.GetData(DataFormats.FileDrop) as string[];
+                if (files == null || files.Length == 0) return;
 
-                var path = urls.FirstOrDefault();
+                var path = files.FirstOrDefault();
                 if (path == null || !File.Exists(path)) return;
 
                 var vm = DataContext as MainViewModel;

@@ -355,8 +355,8 @@ public sealed class MainViewModel : ObservableObject
 
         // Non-filled orders are numbered after the suggested rows and start unchecked, for example
         // 5 trades give unchecked rows numbered 6, 7 and so on.
-        var @unchecked = BuildNonExecutedSegments(_lastParse.Events, startTradeNumber: rows.Count + 1, DefaultPreSeconds, DefaultPostSeconds);
-        rows.AddRange(@unchecked.Select(s => (s, false)));
+        var nonExecutedSegments = BuildNonExecutedSegments(_lastParse.Events, startTradeNumber: rows.Count + 1, DefaultPreSeconds, DefaultPostSeconds);
+        rows.AddRange(nonExecutedSegments.Select(s => (s, false)));
 
         foreach (var (s, include) in rows)
         {
@@ -388,7 +388,7 @@ public sealed class MainViewModel : ObservableObject
 
         StatusText = _lastParse.Events.Count == 0
             ? $"No trades parsed from {sourceLabel}. Check format."
-            : $"Imported {_lastParse.Events.Count} trade rows from {sourceLabel} → {Segments.Count} segments ({@unchecked.Count} rejected/cancelled unchecked)."
+            : $"Imported {_lastParse.Events.Count} trade rows from {sourceLabel} → {Segments.Count} segments ({nonExecutedSegments.Count} rejected/cancelled unchecked)."
               + (compact.Length > 0 ? " Warnings present." : "");
 
         // Details are logged only when there are warnings, so a clean import leaves the log
@@ -1156,9 +1156,9 @@ public sealed class MainViewModel : ObservableObject
                 if (PreferStreamCopy)
                 {
                     AppendLog("Stream copy failed; retrying with re-encode...");
-                    var args2 = ClipCutter.BuildFfmpegArgs(source.WorkingPath, clipPath, rangeStart, rangeEnd, preferStreamCopy: false);
-                    var code2 = await _ffmpeg.RunAsync(ffmpeg, args2, AppendLog);
-                    if (code2 == 0) ok++; else fail++;
+                    var reencodeArgs = ClipCutter.BuildFfmpegArgs(source.WorkingPath, clipPath, rangeStart, rangeEnd, preferStreamCopy: false);
+                    var reencodeCode = await _ffmpeg.RunAsync(ffmpeg, reencodeArgs, AppendLog);
+                    if (reencodeCode == 0) ok++; else fail++;
                 }
                 else
                 {
