@@ -6,7 +6,7 @@ using TradeVideoCutter.Core.Models;
 
 namespace TradeVideoCutter.Core.Services;
 
-public sealed partial class ExcelExporter
+public sealed class ExcelExporter
 {
     public void Export(string xlsxPath, ComputedTradesResult computed, IReadOnlyList<CutSegment> cuts,
         IReadOnlyList<NonExecutedTradeRow>? nonExecutedTrades = null)

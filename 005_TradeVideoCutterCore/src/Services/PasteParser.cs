@@ -12,7 +12,7 @@ using TradeVideoCutter.Core.Models;
 
 namespace TradeVideoCutter.Core.Services
 {
-    public sealed partial class PasteParser
+    public sealed class PasteParser
     {
         private static readonly string[] KnownTimeHeaders =
         {

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace TradeVideoCutter.Core.Services;
 
-public static partial class VideoMetadataUtil
+public static class VideoMetadataUtil
 {
     /// <summary>
     /// Order is priority: a key earlier in this list wins over a later one even if both parse.

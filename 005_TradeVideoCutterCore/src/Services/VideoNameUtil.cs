@@ -17,7 +17,7 @@ public static class VideoNameUtil
         @"(?<y>20\d{2})[-_\.](?<m>\d{2})[-_\.](?<d>\d{2})",
         RegexOptions.Compiled);
 
-    private static readonly Regex TimeRegex2 = new(
+    private static readonly Regex CompactTimeRegex = new(
         @"(?<!\d)(?<h>[0-2]\d)(?<m>[0-5]\d)(?<s>[0-5]\d)(?!\d)",
         RegexOptions.Compiled);
 
@@ -73,7 +73,7 @@ public static class VideoNameUtil
             }
         }
 
-        var tMatch = TimeRegex2.Match(name);
+        var tMatch = CompactTimeRegex.Match(name);
         if (tMatch.Success)
         {
             var h = int.Parse(tMatch.Groups["h"].Value);
