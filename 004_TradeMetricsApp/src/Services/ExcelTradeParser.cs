@@ -595,9 +595,9 @@ public sealed class ExcelTradeParser
 
         if (cell.DataType == XLDataType.Number && cell.TryGetValue<double>(out var doubleValue))
         {
-            var number2 = Convert.ToDecimal(doubleValue);
+            var numberFromDouble = Convert.ToDecimal(doubleValue);
             var numberFormat = cell.Style.NumberFormat.Format ?? string.Empty;
-            value = numberFormat.Contains('%') ? number2 : number2 / 100m;
+            value = numberFormat.Contains('%') ? numberFromDouble : numberFromDouble / 100m;
             return true;
         }
 
