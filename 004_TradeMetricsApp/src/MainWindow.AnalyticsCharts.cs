@@ -251,17 +251,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             const double barWidthQuarter = 7d;
             var flowOffset = (double)runningNetEuro[index] * flowLineScalePxPerEuro;
             var emaDotY = dailyBarsZeroLineY - flowOffset;
-            const double flowMinY = FlowLineViewportTopY;
-            const double flowMaxY = FlowLineViewportBottomY;
             // Dots are clamped to the viewport so a smoothed value beyond the scaled range still
             // draws inside the canvas.
-            if (emaDotY < flowMinY)
+            if (emaDotY < FlowLineViewportTopY)
             {
-                emaDotY = flowMinY;
+                emaDotY = FlowLineViewportTopY;
             }
-            else if (emaDotY > flowMaxY)
+            else if (emaDotY > FlowLineViewportBottomY)
             {
-                emaDotY = flowMaxY;
+                emaDotY = FlowLineViewportBottomY;
             }
 
             const double emaDotDiameter = 4d;
@@ -291,7 +289,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     index == 0 ||
                     index == daily.Count - 1 ||
                     index % labelEvery == 0,
-                DateLabelTop = 228d + ChartLabelPadding,
+                DateLabelTop = dailyBarsZeroLineY + ChartLabelPadding,
                 DateLabelLeft = -13d,
                 DateLabelWidth = itemWidth * 0.5d,
                 Tooltip = $"{row.Date:yyyy-MM-dd}\nGross Win: {CurrencyDisplay.Format(row.GrossWin, 2)}\nGross Loss: {CurrencyDisplay.Format(-row.GrossLossAbs, 2)}\nNet: {CurrencyDisplay.Format(row.Net, 2)}\nFlow Line: {CurrencyDisplay.Format(runningNetEuro[index], 2)}"
