@@ -216,7 +216,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // needed to stay within the label limit; the first, last and selected days are always
         // labelled regardless.
         var labelEvery = Math.Max(1, Math.Max((int)Math.Ceiling(minLabelGapPx / itemWidth), (int)Math.Ceiling(daily.Count / (double)Math.Max(1, MaxChartDateLabelsThirdLevel))));
-        var runningNetEuro = new List<decimal>(daily.Count);
+        var smoothedDailyNet = new List<decimal>(daily.Count);
         const decimal emaAlpha = 0.06m;
         decimal emaValue = 0m;
         for (var i = 0; i < daily.Count; i++)
@@ -226,20 +226,20 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // so the line does not start from zero. Example: seed 100, next day -50 gives 100 +
             // 0.06 * (-150) = 91.
             emaValue = i == 0 ? net : emaValue + emaAlpha * (net - emaValue);
-            runningNetEuro.Add(emaValue);
+            smoothedDailyNet.Add(emaValue);
         }
 
         // The flow line is scaled so its largest absolute smoothed value spans half the viewport
         // height above or below the zero line; the floor of 1 avoids dividing by zero or blowing
         // up tiny values.
-        var maxAbsRunningNet = runningNetEuro.Max(x => Math.Abs(x));
-        if (maxAbsRunningNet < 1m)
+        var maxAbsSmoothedNet = smoothedDailyNet.Max(x => Math.Abs(x));
+        if (maxAbsSmoothedNet < 1m)
         {
-            maxAbsRunningNet = 1m;
+            maxAbsSmoothedNet = 1m;
         }
 
         const double flowLineHalfHeightPx = (dailyBarsZeroLineY - FlowLineViewportTopY) / 2d;
-        var flowLineScalePxPerEuro = flowLineHalfHeightPx / (double)maxAbsRunningNet;
+        var flowLineScalePxPerDollar = flowLineHalfHeightPx / (double)maxAbsSmoothedNet;
         var emaPoints = new PointCollection();
 
         for (var index = 0; index < daily.Count; index++)
@@ -249,7 +249,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             var goodHeight = Math.Min(maxDailyChartBarHeight, (double)row.GrossWin * chartHeightScale);
             var badHeight = Math.Min(maxDailyChartBarHeight, (double)row.GrossLossAbs * chartHeightScale);
             const double barWidthQuarter = 7d;
-            var flowOffset = (double)runningNetEuro[index] * flowLineScalePxPerEuro;
+            var flowOffset = (double)smoothedDailyNet[index] * flowLineScalePxPerDollar;
             var emaDotY = dailyBarsZeroLineY - flowOffset;
             // Dots are clamped to the viewport so a smoothed value beyond the scaled range still
             // draws inside the canvas.
@@ -292,7 +292,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 DateLabelTop = dailyBarsZeroLineY + ChartLabelPadding,
                 DateLabelLeft = -13d,
                 DateLabelWidth = itemWidth * 0.5d,
-                Tooltip = $"{row.Date:yyyy-MM-dd}\nGross Win: {CurrencyDisplay.Format(row.GrossWin, 2)}\nGross Loss: {CurrencyDisplay.Format(-row.GrossLossAbs, 2)}\nNet: {CurrencyDisplay.Format(row.Net, 2)}\nFlow Line: {CurrencyDisplay.Format(runningNetEuro[index], 2)}"
+                Tooltip = $"{row.Date:yyyy-MM-dd}\nGross Win: {CurrencyDisplay.Format(row.GrossWin, 2)}\nGross Loss: {CurrencyDisplay.Format(-row.GrossLossAbs, 2)}\nNet: {CurrencyDisplay.Format(row.Net, 2)}\nFlow Line: {CurrencyDisplay.Format(smoothedDailyNet[index], 2)}"
             });
         }
 

@@ -108,11 +108,11 @@ namespace TradeMetricsApp
                          .Select(g =>
                          {
                              var list = g.ToList();
-                             var gw = list.Where(x => x.NetPnl > 0).Sum(x => x.NetPnl);
+                             var grossWin = list.Where(x => x.NetPnl > 0).Sum(x => x.NetPnl);
                              // Losing P&L sums to a negative total, so it is flipped to a positive
                              // magnitude. The Gross Loss column and the profit factor divisor both
                              // expect a non-negative value.
-                             var gl = Math.Abs(list.Where(x => x.NetPnl < 0).Sum(x => x.NetPnl));
+                             var grossLossAbs = Math.Abs(list.Where(x => x.NetPnl < 0).Sum(x => x.NetPnl));
                              var net = list.Sum(x => x.NetPnl);
                              return new
                              {
@@ -120,12 +120,12 @@ namespace TradeMetricsApp
                                  Trades = list.Count,
                                  DistinctDays = list.Select(x => x.TradeDate.Date).Distinct().Count(),
                                  Net = net,
-                                 GrossWin = gw,
-                                 GrossLossAbs = gl,
+                                 GrossWin = grossWin,
+                                 GrossLossAbs = grossLossAbs,
                                  AvgPerTrade = list.Count > 0 ? net / list.Count : 0m,
                                  AvgPnlPercent = CalculateAveragePnlPercent(list),
                                  WinRate = list.Count > 0 ? (decimal)list.Count(x => x.NetPnl > 0) * 100 / list.Count : 0m,
-                                 ProfitFactor = gl > 0 ? gw / gl : 0m
+                                 ProfitFactor = grossLossAbs > 0 ? grossWin / grossLossAbs : 0m
                              };
                          })
                          .OrderByDescending(x => x.Net))
